@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace CyneDor
 {
-    internal static class SharedMethods
+    internal static partial class SharedMethods
     {
         #region Borders
 

@@ -132,7 +132,7 @@ namespace CyneDor
             return false;
         }
 
-        internal static (DataTree<Point3d>, DataTree<(Point3d, int, int, Polyline)>) Concave(DataTree<Curve> input)
+        internal static (DataTree<Point3d> concavePoint, DataTree<(Point3d, int, int, Polyline)> concavePolyline) Concave(DataTree<Curve> input)
         {
             DataTree<Point3d> concavePts = new DataTree<Point3d>();
             DataTree<(Point3d, int, int, Polyline)> StartPt_info = new DataTree<(Point3d, int, int, Polyline)>();
@@ -171,7 +171,7 @@ namespace CyneDor
             return (concavePts, StartPt_info);
         }
 
-        internal static (DataTree<Point3d>, DataTree<(Point3d, int, int, Polyline)>) Convex(DataTree<Curve> input)
+        internal static (DataTree<Point3d> convexPoint, DataTree<(Point3d, int, int, Polyline)> concavePolyline) Convex(DataTree<Curve> input)
         {
             DataTree<Point3d> convexPts = new DataTree<Point3d>();
             DataTree<(Point3d, int, int, Polyline)> StartPt_info = new DataTree<(Point3d, int, int, Polyline)>();
@@ -344,7 +344,7 @@ namespace CyneDor
             return outputCrv_info;
         }
 
-        internal static (DataTree<Curve>, DataTree<Point3d>, DataTree<Point3d>) MakeCutlines(DataTree<Curve> Out, DataTree<Curve> In)
+        internal static (DataTree<Curve> finalLines, DataTree<Point3d> pointsResult, DataTree<Point3d> intersectionPointResult) MakeCutlines(DataTree<Curve> Out, DataTree<Curve> In)
         {
             DataTree<(Point3d, int, int, Polyline)> StartPt_info = new DataTree<(Point3d, int, int, Polyline)>();
 

@@ -15,9 +15,9 @@ namespace CyneDor
         /// Scales and moves DataTree<Brep> inputs to a target size within the first quadrant, and returns the result.
         /// </summary>
         public static (DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, DataTree<Brep>,
-            (DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, BoundingBox,
+            DataTree<Brep>, DataTree<Brep>, DataTree<Brep>, BoundingBox,
             DataTree<BoundingBox>, DataTree<BoundingBox>, DataTree<BoundingBox>,
-            (DataTree<BoundingBox>, DataTree<BoundingBox>, DataTree<BoundingBox>))) ScaleAndMove(
+            DataTree<BoundingBox>, DataTree<BoundingBox>, DataTree<BoundingBox>) ScaleAndMove(
             DataTree<Brep> input_1, DataTree<Brep> input_2, DataTree<Brep> input_3, DataTree<Brep> input_4, DataTree<Brep> input_5, DataTree<Brep> input_window,
             DataTree<Brep> input_slab_1, DataTree<Brep> input_slab_2, DataTree<Brep> input_slab_3,DataTree<Brep> input_roof, double scale)
         {
@@ -155,9 +155,9 @@ namespace CyneDor
             var bb_moved_InputWindow = CalcIndividualBB(moved_InputWindow);
 
             return (moved_Input_1, moved_Input_2, moved_Input_3, moved_Input_4, moved_Input_5, moved_InputWindow, moved_Input_slab_1,
-                     (moved_Input_slab_2, moved_Input_slab_3, moved_InputRoof, all_moved_Input_bb,
+                     moved_Input_slab_2, moved_Input_slab_3, moved_InputRoof, all_moved_Input_bb,
                        bb_moved_Input_1, bb_moved_Input_2, bb_moved_Input_3,
-                            (bb_moved_Input_4, bb_moved_Input_5, bb_moved_InputWindow)));
+                            bb_moved_Input_4, bb_moved_Input_5, bb_moved_InputWindow);
         }
 
 		/// <summary>
@@ -560,7 +560,7 @@ namespace CyneDor
         /// <summary>
         /// Cut surface with the split curves and separate the pieces with straight edges from the pieces with curved edges.
         /// </summary>        
-        internal static (DataTree<Brep>, DataTree<Brep>) IsCurveSrf(DataTree<Brep> srf, DataTree<Curve> spliteCrv)
+        internal static (DataTree<Brep> output_Brep, DataTree<Brep> error_Brep) IsCurveSrf(DataTree<Brep> srf, DataTree<Curve> spliteCrv)
         {
             // Cut surface and remove outer hole
             DataTree<Brep> holelessSurface = CutSurface(srf, spliteCrv);

@@ -26,7 +26,7 @@ namespace CyneDor
     internal static partial class SharedMethods
     {
         #region ShowAll
-        internal static (DataTree<Curve>, DataTree<Curve>)
+        internal static (DataTree<Curve> outPut_LookLike, DataTree<Curve> outPut_NotLookLike)
 
             LineLookLikeCrv(DataTree<Brep> input)
         {

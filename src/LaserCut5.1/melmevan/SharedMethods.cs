@@ -500,7 +500,7 @@ namespace CyneDor
 
             var checking_wall = DivideSrf(outPut_right_divideSrv_Brep, middleXYZ_1, middle);
 
-            var (surface_17454253751_1, surface_17454253751_2) = (checking_wall.outPut_A, checking_wall.outPut_B);
+            var (surface_17454253751_1, surface_17454253751_2) = (checking_wall.AllCutLines, checking_wall.SpliteSrf);
 
             var (upperCrx2, leftCrx2, middleCrx2) = Piece(surface_17454253751_2, surface_17454253751_1);
 
@@ -600,9 +600,9 @@ namespace CyneDor
 
             var surrand_brep_Tuple = SeperateCrv(curve_CLean);
 
-            var outPut_OfX_CL = surrand_brep_Tuple.outPut_OfX;
-            var outPut_OfY_CL = surrand_brep_Tuple.outPut_OfY;
-            var outPut_OfZ_CL = surrand_brep_Tuple.outPut_OfZ;
+            var outPut_OfX_CL = surrand_brep_Tuple.outerBoundary;
+            var outPut_OfY_CL = surrand_brep_Tuple.innerBoundary;
+            var outPut_OfZ_CL = surrand_brep_Tuple.sortedBoundary;
 
             // All concave and convex point;
             DataTree<Point3d> toalPoint = new DataTree<Point3d>();
@@ -642,11 +642,11 @@ namespace CyneDor
             var temp_obtuse_result_2 = BaseCut_obtuse(outPut_OfY_CL, outPut_OfZ_CL, obtusePoints, obtusePolyline);
 
             DataTree<(int index, Curve crv)> guideCrv_obtuse = new DataTree<(int index, Curve crv)>();
-            guideCrv_obtuse.MergeTree(temp_obtuse_result_1.guideCrv);
-            guideCrv_obtuse.MergeTree(temp_obtuse_result_2.guideCrv);
+            guideCrv_obtuse.MergeTree(temp_obtuse_result_1.raw_cut);
+            guideCrv_obtuse.MergeTree(temp_obtuse_result_2.raw_cut);
 
-            DataTree<Curve> cutLines_acute = CutLines_acute(acutePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_acute).cutCurve;
-            DataTree<Curve> cutLines_obtuse = CutLines_obtuse(obtusePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_obtuse).cutCurve;
+            DataTree<Curve> cutLines_acute = CutLines_acute(acutePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_acute).acute_cut;
+            DataTree<Curve> cutLines_obtuse = CutLines_obtuse(obtusePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_obtuse).acute_cut2;
 
             DataTree<Curve> pointCutCurve_right = CleanRightCut(rightPoints, cutLineAngle, cutLines_acute, cutLines_obtuse);
 
@@ -669,9 +669,9 @@ namespace CyneDor
 
             var tempCrv = ElseBrepCut(IsElseBrep_curve, target_line);
 
-            var dupRemovedCrv = tempCrv.dupRemovedCrv;
+            var dupRemovedCrv = tempCrv.Parallel_cut;
 
-            var dupIndex = tempCrv.duplicateIndex;
+            var dupIndex = tempCrv.Parallel_cut_idx;
 
             var replacedCrv = ReplaceDumpCrv(IsElseBrep_curve, dupRemovedCrv);
 
@@ -723,7 +723,7 @@ namespace CyneDor
             // divider just need lines;
             var type_divider_line = ExtrudeWideSrf_crv(wallDivider_flattenCrv, material_thickness);
             var divider_outline_tuple = FlattenBreps_crv(wallDivider_flattenCrv);
-            var wallDivider_Flat = divider_outline_tuple.flatBreps;
+            var wallDivider_Flat = divider_outline_tuple.flattenedSrf;
 
 
             // wallbster

@@ -526,10 +526,10 @@ namespace CyneDor
             // 第一次：不旋转（4 方向），用于根分支 index 0 的内容
             var placedZero = BL_Place_NoRotate(
                 srcRootZero,
-                requiredW: length - padding * 2,
-                requiredH: width  - padding * 2,
-                gap: gap,
-                sheetsOverride: -1 // 自动按单根长度算
+                length: length - padding * 2,
+                width: width  - padding * 2,
+                margin: gap,
+                startSheetIndex: -1 // 自动按单根长度算
             );
 
             // 取 BL0 的最大板号，供第二次排布做偏移
@@ -538,9 +538,9 @@ namespace CyneDor
             // 第二次：允许旋转，用于其余分支
             var placedRest = BL_Place(
                 srcRest,
-                requiredW: length - padding * 2,
-                requiredH: width  - padding * 2,
-                gap: gap);
+                length: length - padding * 2,
+                width: width  - padding * 2,
+                margin: gap);
 
             // 其余分支整体顺延 sheet 序号
             foreach (var pr in placedRest)

@@ -11,7 +11,6 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.PlugIns;
-using LaserFish.Models;
 
 namespace CyneDor
 {

@@ -69,7 +69,7 @@ namespace CyneDor
         }
 
         // 自定义接口：Rhino 切割墙体（原 Cut_flattenWall method）
-        internal static (DataTree<Point3d>, DataTree<Point3d>, DataTree<Brep>)
+        internal static (DataTree<Point3d>, DataTree<Point3d>, DataTree<Brep> outputBrep)
             Cut_flattenWall(
                 DataTree<Brep> flattenedWall,
                 DataTree<Curve> final_cut,

@@ -475,7 +475,7 @@ namespace CyneDor
             return (rightAnglePts, acuteAnglePts, obtuseAnglePts, rightAngleData, acuteAngleData, obtuseAngleData);
         }
 
-        internal static (DataTree<Point3d>, DataTree<Curve>) CutLines_right(DataTree<(Point3d, int, int, Polyline)> StartPt_info,DataTree<Curve> outline,DataTree<Brep> srf,DataTree<Point3d> StartPt,double wall_material_thickness )
+        internal static (DataTree<Point3d>, DataTree<Curve> SortedCutCurve) CutLines_right(DataTree<(Point3d, int, int, Polyline)> StartPt_info,DataTree<Curve> outline,DataTree<Brep> srf,DataTree<Point3d> StartPt,double wall_material_thickness )
         {
             List<(GH_Path, Point3d, Point3d)> closestInfo =ClosestPtOnPoly(StartPt_info, outline);
             DataTree<Point3d> newStartPt = new DataTree<Point3d>();
@@ -543,7 +543,7 @@ namespace CyneDor
             return (newStartPt, TheSameAsMaterialThickness);
         }
 
-        internal static (DataTree<(int, Curve)>, DataTree<Point3d>, DataTree<Point3d>) BaseCut_acute(DataTree<Curve> Out, DataTree<Curve> In, DataTree<Point3d> acute, DataTree<(Point3d, int, int, Polyline)> actue_info)
+        internal static (DataTree<(int, Curve)> guideCrv, DataTree<Point3d>, DataTree<Point3d>) BaseCut_acute(DataTree<Curve> Out, DataTree<Curve> In, DataTree<Point3d> acute, DataTree<(Point3d, int, int, Polyline)> actue_info)
         {
             DataTree<Curve> AllCrv = new DataTree<Curve>();
             AllCrv.MergeTree(Out);

@@ -12,7 +12,7 @@ using Rhino.Geometry.Intersect;
 
 namespace CyneDor
 {
-    internal static class SharedMethods
+    internal static partial class SharedMethods
     {
         internal static (DataTree<Point3d> Start1, DataTree<Curve> acute_cut)
             CutLines_acute(DataTree<(Point3d, int, int, Polyline)> StartPt_info,
