@@ -21,6 +21,31 @@ namespace Rhino.PlugIns
 
         protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 
+        /// <summary>The assembly's types that load here (types on a framework the host lacks are left out).</summary>
+        private static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null).ToArray();
+            }
+        }
+
+        private static bool IsConcrete<T>(Type type)
+        {
+            try
+            {
+                return typeof(T).IsAssignableFrom(type) && !type.IsAbstract;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
         public static PlugIn Find(Guid plugInId) => _loaded.TryGetValue(plugInId, out var p) ? p : null;
 
         /// <summary>Loads the plug-in assembly at path: its plug-in class, OnLoad, and its commands.</summary>
@@ -34,7 +59,8 @@ namespace Rhino.PlugIns
                 plugInId = existing.Id;
                 return LoadPlugInResult.SuccessAlreadyLoaded;
             }
-            var type = assembly.GetTypes().FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
+            var types = LoadableTypes(assembly);
+            var type = types.FirstOrDefault(t => IsConcrete<PlugIn>(t));
             if (type == null) return LoadPlugInResult.ErrorUnknown;
             var plugIn = (PlugIn)Activator.CreateInstance(type);
             plugIn.Assembly = assembly;
@@ -45,7 +71,7 @@ namespace Rhino.PlugIns
                 RhinoApp.WriteLine("Unable to load " + type.Name + ": " + message);
                 return LoadPlugInResult.ErrorUnknown;
             }
-            foreach (var commandType in assembly.GetTypes().Where(t => typeof(Commands.Command).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var commandType in types.Where(t => IsConcrete<Commands.Command>(t)))
                 Commands.Command.Register((Commands.Command)Activator.CreateInstance(commandType), plugIn);
             _loaded[plugIn.Id] = plugIn;
             plugInId = plugIn.Id;
