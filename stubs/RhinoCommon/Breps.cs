@@ -184,7 +184,65 @@ namespace Rhino.Geometry
 
         public void Standardize() { }
 
-        public bool MergeCoplanarFaces(double tolerance) => false;
+        /// <summary>Merges faces that share a plane and an edge into one face; true when any were merged.</summary>
+        public bool MergeCoplanarFaces(double tolerance)
+        {
+            bool mergedAny = false;
+            var faces = FaceData.Select(f => f.Copy()).ToList();
+            bool again = true;
+            while (again)
+            {
+                again = false;
+                for (int i = 0; i < faces.Count && !again; i++)
+                    for (int j = i + 1; j < faces.Count && !again; j++)
+                    {
+                        var merged = MergeFaces(faces[i], faces[j], tolerance);
+                        if (merged == null) continue;
+                        faces[i] = merged;
+                        faces.RemoveAt(j);
+                        again = mergedAny = true;
+                    }
+            }
+            if (mergedAny) FaceData = faces;
+            return mergedAny;
+        }
+
+        private static FaceData MergeFaces(FaceData a, FaceData b, double tolerance)
+        {
+            var pa = a.Plane; var pb = b.Plane;
+            if (!pa.IsValid || !pb.IsValid || pa.ZAxis * pb.ZAxis < 1 - 1e-9 || Math.Abs(pa.DistanceTo(pb.Origin)) > tolerance) return null;
+            var segments = new List<Line>();
+            foreach (var f in new[] { a, b })
+                foreach (var l in f.Loops) segments.AddRange(l.GetSegments().Where(s => s.Length > 1e-12));
+            var keys = segments.GroupBy(s => EdgeKey(s.From, s.To)).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+            if (keys.Count == 0) return null;
+            var shared = new HashSet<string>(keys);
+            var rest = segments.Where(s => !shared.Contains(EdgeKey(s.From, s.To))).Select(s => new Polyline { s.From, s.To }).ToList();
+            var loops = JoinDirected(rest, tolerance).Where(l => l.IsClosed && Polygons.Normal(l).Length > 1e-12).OrderByDescending(l => Polygons.Normal(l).Length).ToList();
+            if (loops.Count == 0) return null;
+            return Geometry.FaceData.Oriented(loops[0], loops.Skip(1), pa.ZAxis);
+        }
+
+        /// <summary>Joins segments head to tail, keeping their direction.</summary>
+        private static List<Polyline> JoinDirected(List<Polyline> pool, double tolerance)
+        {
+            var result = new List<Polyline>();
+            while (pool.Count > 0)
+            {
+                var cur = new Polyline(pool[0]);
+                pool.RemoveAt(0);
+                while (cur[0].DistanceTo(cur[cur.Count - 1]) > tolerance)
+                {
+                    int k = pool.FindIndex(p => p[0].DistanceTo(cur[cur.Count - 1]) <= tolerance);
+                    if (k < 0) break;
+                    cur.AddRange(pool[k].Skip(1));
+                    pool.RemoveAt(k);
+                }
+                if (cur.Count > 2 && cur[0].DistanceTo(cur[cur.Count - 1]) <= tolerance) cur[cur.Count - 1] = cur[0];
+                result.Add(Polygons.RemoveCollinear(cur, tolerance));
+            }
+            return result;
+        }
 
         public Curve[] DuplicateEdgeCurves() => Edges.Select(e => e.EdgeCurve).ToArray();
 
@@ -311,26 +369,47 @@ namespace Rhino.Geometry
                 var face = FaceData[fi];
                 var plane = face.Plane;
                 var current = new List<FaceData> { face.Copy() };
-                foreach (var cutter in cutterList)
-                    foreach (var line in CutLinesOnFace(face, cutter, direction, tol))
+                var cuts = cutterList.SelectMany(c => CutLinesOnFace(face, c, direction, tol)).ToList();
+                foreach (var cut in Polygons.JoinSegments(cuts, tol))
+                {
+                    if (cut.IsClosed)
                     {
-                        var next = new List<FaceData>();
-                        foreach (var piece in current)
+                        // a closed cut inside one piece cuts out its region: the region, and the piece with a hole
+                        int k = current.FindIndex(c => Polygons.Open(cut).All(p => Polygons.ContainsInFace(plane, c.Loops, p, tol) > 0));
+                        if (k >= 0)
                         {
-                            var parts = Polygons.SplitPolygon(Polygons.Open(piece.Loops[0]), plane, line.From, line.To, tol);
-                            if (parts == null) { next.Add(piece); continue; }
+                            var piece = current[k];
+                            current[k] = Geometry.FaceData.Oriented(piece.Loops[0], piece.Loops.Skip(1).Concat(new[] { cut }), plane.ZAxis);
+                            current.Add(Geometry.FaceData.Oriented(cut, new Polyline[0], plane.ZAxis));
                             splitAny = true;
-                            var holes = piece.Loops.Skip(1).ToList();
+                            continue;
+                        }
+                    }
+                    var next = current;
+                    foreach (var piece in current.ToList())
+                    {
+                        var parts = new List<FaceData> { piece };
+                        foreach (var path in Polygons.CrossingPaths(cut, Polygons.Open(piece.Loops[0]), plane, tol))
+                        {
+                            var split = new List<FaceData>();
                             foreach (var part in parts)
                             {
-                                var outer = Polygons.Closed(part);
-                                var partPlane = plane;
-                                var mine = holes.Where(h => Polygons.Contains2d(part.Select(p => Polygons.To2d(partPlane, p)).ToList(), Polygons.To2d(partPlane, h[0]), tol) > 0);
-                                next.Add(new FaceData(new[] { outer }.Concat(mine)));
+                                var halves = Polygons.SplitPolygon(Polygons.Open(part.Loops[0]), plane, path, tol);
+                                if (halves == null) { split.Add(part); continue; }
+                                splitAny = true;
+                                foreach (var half in halves)
+                                {
+                                    var half2d = half.Select(p => Polygons.To2d(plane, p)).ToList();
+                                    var mine = part.Loops.Skip(1).Where(h => Polygons.Contains2d(half2d, Polygons.To2d(plane, h[0]), tol) > 0);
+                                    split.Add(new FaceData(new[] { Polygons.Closed(half) }.Concat(mine)));
+                                }
                             }
+                            parts = split;
                         }
-                        current = next;
+                        next = next.Where(c => c != piece).Concat(parts).ToList();
                     }
+                    current = next;
+                }
                 pieces.AddRange(current.Select(c => (c, fi)));
             }
             if (!splitAny) return new Brep[0];
@@ -432,8 +511,30 @@ namespace Rhino.Geometry
             return Enumerable.Range(0, breps.Count).GroupBy(find).Select(g => new Brep(g.SelectMany(i => breps[i].FaceData))).ToArray();
         }
 
-        /// <summary>Solid Booleans are beyond this stand-in: Rhino's failure answer.</summary>
-        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => null;
+        /// <summary>
+        /// The union of solids that touch along whole faces: the shared faces drop out and the rest is one
+        /// solid. Solids that overlap otherwise are beyond this stand-in: Rhino's failure answer (null).
+        /// </summary>
+        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance)
+        {
+            var list = breps.Where(b => b != null).ToList();
+            if (list.Count < 2 || list.Any(b => !b.IsSolid)) return null;
+            var faces = list.SelectMany(b => b.FaceData).Select(f => f.Copy()).ToList();
+            var keys = faces.Select(f => string.Join(";", Polygons.Open(f.Loops[0]).Select(PointKey).OrderBy(k => k, StringComparer.Ordinal))).ToList();
+            var drop = new HashSet<int>();
+            for (int i = 0; i < faces.Count; i++)
+                for (int j = i + 1; j < faces.Count; j++)
+                    if (!drop.Contains(i) && !drop.Contains(j) && keys[i] == keys[j] && faces[i].Loops.Count == 1 && faces[j].Loops.Count == 1 && faces[i].Plane.ZAxis * faces[j].Plane.ZAxis < -1 + 1e-9)
+                    {
+                        drop.Add(i);
+                        drop.Add(j);
+                    }
+            if (drop.Count == 0) return null;
+            var union = new Brep(faces.Where((f, i) => !drop.Contains(i)));
+            union.MergeCoplanarFaces(tolerance);
+            var parts = JoinBreps(new[] { union }.SelectMany(u => u.FaceData.Select(f => new Brep(new[] { f }))), tolerance);
+            return parts != null && parts.All(p => p.IsSolid) && parts.Length < list.Count ? parts : null;
+        }
 
         /// <summary>Solid Booleans are beyond this stand-in: Rhino's failure answer.</summary>
         public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => null;

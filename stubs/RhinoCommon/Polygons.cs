@@ -328,39 +328,75 @@ namespace Rhino.Geometry
             return l0.PointAt(s);
         }
 
-        /// <summary>Splits a simple polygon by a line (in its plane) into pieces; the cutter must cross it.</summary>
-        public static List<List<Point3d>> SplitPolygon(List<Point3d> poly, Plane plane, Point3d c0, Point3d c1, double tol)
+        /// <summary>The parts of a polyline inside a polygon that run from boundary to boundary.</summary>
+        public static List<List<Point3d>> CrossingPaths(IList<Point3d> path, List<Point3d> poly, Plane plane, double tol)
         {
             var p2 = poly.Select(p => To2d(plane, p)).ToList();
-            var q0 = To2d(plane, c0); var q1 = To2d(plane, c1);
-            double dx = q1.X - q0.X, dy = q1.Y - q0.Y;
-            double len = Math.Sqrt(dx * dx + dy * dy);
-            if (len <= tol) return null;
-            Func<Point2d, double> side = p => (dx * (p.Y - q0.Y) - dy * (p.X - q0.X)) / len;
-            var sides = p2.Select(side).ToList();
-            if (sides.All(s => s >= -tol) || sides.All(s => s <= tol)) return null;
-            // the crossing points must lie on the cutter segment
-            var left = new List<Point3d>(); var right = new List<Point3d>();
-            int n = poly.Count;
-            for (int i = 0; i < n; i++)
+            var result = new List<List<Point3d>>();
+            List<Point3d> current = null;
+            if (path.Count > 3 && path[0].DistanceTo(path[path.Count - 1]) <= tol)
             {
-                int j = (i + 1) % n;
-                double si = Math.Abs(sides[i]) <= tol ? 0 : sides[i];
-                double sj = Math.Abs(sides[j]) <= tol ? 0 : sides[j];
-                if (si >= 0) left.Add(poly[i]);
-                if (si <= 0) right.Add(poly[i]);
-                if ((si > 0 && sj < 0) || (si < 0 && sj > 0))
+                // a closed path starts at a vertex outside, so that each part inside is whole
+                var open = Open(path);
+                int k = open.FindIndex(p => Contains2d(p2, To2d(plane, p), tol) < 0);
+                if (k > 0) path = open.Skip(k).Concat(open.Take(k + 1)).ToList();
+            }
+            for (int i = 0; i + 1 < path.Count; i++)
+            {
+                var a = path[i]; var b = path[i + 1];
+                var ts = new List<double> { 0, 1 };
+                var a2 = To2d(plane, a); var b2 = To2d(plane, b);
+                for (int k = 0; k < p2.Count; k++)
+                    if (Intersect2d(a2, b2, p2[k], p2[(k + 1) % p2.Count], out double s, out _)) ts.Add(Clamp(s));
+                ts = ts.Distinct().OrderBy(x => x).ToList();
+                for (int k = 0; k + 1 < ts.Count; k++)
                 {
-                    double t = si / (si - sj);
-                    var x = poly[i] + (poly[j] - poly[i]) * t;
-                    var x2 = To2d(plane, x);
-                    double along = ((x2.X - q0.X) * dx + (x2.Y - q0.Y) * dy) / (len * len);
-                    if (along < -tol / len || along > 1 + tol / len) return null;
-                    left.Add(x); right.Add(x);
+                    if (ts[k + 1] - ts[k] <= 1e-9) continue;
+                    var p0 = a + (b - a) * ts[k]; var p1 = a + (b - a) * ts[k + 1];
+                    bool inside = Contains2d(p2, To2d(plane, p0 + (p1 - p0) * 0.5), tol) > 0;
+                    if (inside)
+                    {
+                        if (current == null)
+                        {
+                            if (Contains2d(p2, To2d(plane, p0), tol) != 0) { current = null; continue; }
+                            current = new List<Point3d> { p0 };
+                        }
+                        current.Add(p1);
+                        if (Contains2d(p2, To2d(plane, p1), tol) == 0) { result.Add(current); current = null; }
+                    }
+                    else current = null;
                 }
             }
-            if (left.Count < 3 || right.Count < 3) return null;
-            return new List<List<Point3d>> { left, right };
+            return result;
+        }
+
+        /// <summary>Splits a simple polygon in two along a path that runs inside it from boundary to boundary.</summary>
+        public static List<List<Point3d>> SplitPolygon(List<Point3d> poly, Plane plane, List<Point3d> path, double tol)
+        {
+            var ring = poly.ToList();
+            int Insert(Point3d p)
+            {
+                var q = To2d(plane, p);
+                for (int i = 0; i < ring.Count; i++)
+                    if (To2d(plane, ring[i]).DistanceTo(q) <= tol) return i;
+                for (int i = 0; i < ring.Count; i++)
+                    if (DistanceToSegment2d(q, To2d(plane, ring[i]), To2d(plane, ring[(i + 1) % ring.Count])) <= tol)
+                    {
+                        ring.Insert(i + 1, p);
+                        return i + 1;
+                    }
+                return -1;
+            }
+            if (Insert(path[0]) < 0 || Insert(path[path.Count - 1]) < 0) return null;
+            int iS = Insert(path[0]), iE = Insert(path[path.Count - 1]);
+            if (iS == iE) return null;
+            var a = path.ToList();
+            for (int i = (iE + 1) % ring.Count; i != iS; i = (i + 1) % ring.Count) a.Add(ring[i]);
+            var b = Enumerable.Reverse(path).ToList();
+            for (int i = (iS + 1) % ring.Count; i != iE; i = (i + 1) % ring.Count) b.Add(ring[i]);
+            if (a.Count < 3 || b.Count < 3) return null;
+            if (Normal(a).Length <= tol * tol || Normal(b).Length <= tol * tol) return null;
+            return new List<List<Point3d>> { a, b };
         }
     }
 }

@@ -57,5 +57,27 @@ namespace melmevan.Tests
                 Assert.NotEqual("", (string)row["slab1"]);
             }
         }
+    
+        [Theory]
+        [InlineData("stacking")]
+        [InlineData("assembly")]
+        public void TerrainBakesContourPiecesOncePaid(string mode)
+        {
+            using (var backend = new Backend())
+            {
+                var doc = Models.NewDoc();
+                var processor = new Terrain();
+                var run = Models.RunTerrain(processor, mode, true, CancellationToken.None);
+                Models.PayWhenAsked(backend, () => processor.PaymentRequired, run);
+                Report(doc);
+
+                var baked = Models.Baked(doc);
+                Assert.True(baked["LaserCuttingDrawings::Rectangle"] > 0);
+                Assert.True(baked["LaserCuttingDrawings::OutterCrv"] > 0);
+                Assert.True(baked["LaserCuttingDrawings::EngraveCrv"] > 0);
+                Assert.True(Models.BakedUnder(doc, "LaserCuttingDrawings_3D modeling::Terrain::") > 0);
+                Assert.True(Models.BakedUnder(doc, "LaserCuttingDrawings_3D modeling::Buildings::") > 0);
+            }
+        }
     }
 }
