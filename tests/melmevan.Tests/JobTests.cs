@@ -79,5 +79,69 @@ namespace melmevan.Tests
                 Assert.True(Models.BakedUnder(doc, "LaserCuttingDrawings_3D modeling::Buildings::") > 0);
             }
         }
+    
+        [Fact]
+        public void UnpaidTerrainJobStopsAtPaymentWithNothingBakedAndReturnsOnCancel()
+        {
+            using (var backend = new Backend())
+            {
+                var doc = Models.NewDoc();
+                var processor = new Terrain();
+                var cts = new CancellationTokenSource();
+                var run = Models.RunTerrain(processor, "stacking", false, cts.Token);
+                for (int i = 0; i < 600 && !processor.PaymentRequired; i++) Thread.Sleep(100);
+
+                Assert.True(processor.PaymentRequired);
+                var job = Assert.Single(backend.Jobs());
+                Assert.False((bool)job["paid"]);
+                Assert.True((int)job["pieces"] > 0);
+                Thread.Sleep(2500);
+                Assert.False(run.IsCompleted);
+                Assert.Equal(0, Models.BakedUnder(doc, "LaserCuttingDrawings"));
+
+                cts.Cancel();
+                Terrain.ClearPreview();
+                Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(0, Models.BakedUnder(doc, "LaserCuttingDrawings"));
+                Assert.Empty(doc.Views.ActiveView.DisplayPipeline.Calls);
+            }
+        }
+
+        [Fact]
+        public void CancelledWallAndSlabRunReturnsBeforeItsPreviewAndPayment()
+        {
+            var doc = Models.NewDoc();
+            var processor = new WallAndSlab();
+            var cts = new CancellationTokenSource();
+            cts.Cancel();
+
+            Assert.True(Models.RunHouse(processor, 600, 400, cts.Token).Wait(TimeSpan.FromMinutes(1)));
+            doc.Views.Redraw();
+
+            Assert.False(processor.PaymentRequired);
+            Assert.Empty(doc.Views.ActiveView.DisplayPipeline.Calls);
+            Assert.Equal(0, Models.BakedUnder(doc, "LaserCuttingDrawings"));
+        }
+
+        [Fact]
+        public void PreviewIsDrawnOnRedrawAndClearedByClearPreview()
+        {
+            var doc = Models.NewDoc();
+            var processor = new WallAndSlab();
+            var cts = new CancellationTokenSource();
+            var run = Models.RunHouse(processor, 600, 400, cts.Token);
+            for (int i = 0; i < 600 && !processor.PaymentRequired; i++) Thread.Sleep(100);
+
+            var calls = doc.Views.ActiveView.DisplayPipeline.Calls;
+            Assert.Equal(6, calls.Count(c => c.Method == "DrawBrepShaded"));
+            Assert.Contains(calls, c => c.Method == "DrawCurve" && c.Color.ToArgb() == System.Drawing.Color.FromArgb(255, 0, 255).ToArgb());
+            Assert.Contains(calls, c => c.Method == "DrawText");
+            Assert.True(doc.Views.ActiveView.DisplayPipeline.SceneBoundingBox.IsValid);
+
+            cts.Cancel();
+            run.Wait(TimeSpan.FromSeconds(10));
+            WallAndSlab.ClearPreview();
+            Assert.Empty(doc.Views.ActiveView.DisplayPipeline.Calls);
+        }
     }
 }
