@@ -12,11 +12,6 @@ namespace Grasshopper
 
         public DataTree() { }
 
-        public DataTree(DataTree<T> other)
-        {
-            MergeTree(other);
-        }
-
         public IList<GH_Path> Paths => _branches.Keys;
 
         public List<List<T>> Branches => _branches.Values.ToList();
@@ -31,11 +26,7 @@ namespace Grasshopper
 
         public List<T> Branch(GH_Path path) => _branches.TryGetValue(path, out var list) ? list : null;
 
-        public List<T> Branch(params int[] path) => Branch(new GH_Path(path));
-
         public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
-
-        public bool PathExists(params int[] path) => PathExists(new GH_Path(path));
 
         public void EnsurePath(GH_Path path)
         {
@@ -66,8 +57,6 @@ namespace Grasshopper
         }
 
         public List<T> AllData() => _branches.Values.SelectMany(b => b).ToList();
-
-        public void Clear() => _branches.Clear();
 
         public override string ToString() => $"Tree (Branches: {BranchCount}, Items: {DataCount})";
     }

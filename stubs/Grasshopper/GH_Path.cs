@@ -6,8 +6,6 @@ namespace Grasshopper.Kernel.Data
 {
     public class GH_Path : IComparable<GH_Path>, IEquatable<GH_Path>
     {
-        public GH_Path() : this(0) { }
-
         public GH_Path(params int[] indices)
         {
             Indices = (indices ?? new int[0]).ToArray();
@@ -18,8 +16,6 @@ namespace Grasshopper.Kernel.Data
         public int[] Indices { get; }
 
         public int Length => Indices.Length;
-
-        public int this[int index] => Indices[index];
 
         public GH_Path AppendElement(int index) => new GH_Path(Indices.Concat(new[] { index }).ToArray());
 

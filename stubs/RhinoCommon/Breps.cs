@@ -119,7 +119,7 @@ namespace Rhino.Geometry
                 foreach (var f in FaceData)
                     foreach (var l in f.Loops)
                         foreach (var p in Polygons.Open(l))
-                            if (seen.Add(PointKey(p))) result.Add(new BrepVertex(p, result.Count));
+                            if (seen.Add(PointKey(p))) result.Add(new BrepVertex(p));
                 return result;
             }
         }
@@ -135,10 +135,6 @@ namespace Rhino.Geometry
         public bool IsValid => FaceData.Count > 0;
 
         public bool IsSolid => FaceData.Count > 0 && Edges.All(e => e.Valence == EdgeAdjacency.Interior);
-
-        public bool IsManifold => Edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
-
-        public bool IsSurface => FaceData.Count == 1;
 
         public BrepSolidOrientation SolidOrientation
         {
@@ -761,7 +757,6 @@ namespace Rhino.Geometry
         internal BrepFace(Brep brep, int index) : base(brep, index) { }
 
         public Brep Brep => Owner;
-        public int FaceIndex => Index;
         public bool OrientationIsReversed => false;
 
         public List<BrepLoop> Loops => Data.Loops.Select((l, i) => new BrepLoop(this, l, i == 0 ? BrepLoopType.Outer : BrepLoopType.Inner)).ToList();
@@ -822,14 +817,12 @@ namespace Rhino.Geometry
 
     public class BrepVertex
     {
-        internal BrepVertex(Point3d location, int index)
+        internal BrepVertex(Point3d location)
         {
             Location = location;
-            VertexIndex = index;
         }
 
         public Point3d Location { get; }
-        public int VertexIndex { get; }
     }
 
     public class Extrusion : Surface

@@ -69,13 +69,11 @@ namespace Rhino.Geometry
             }
         }
 
-        public int SpanCount => Math.Max(0, Pts.Count - 1);
         public bool IsValid => Pts.Count >= 2 && GetLength() > 0;
         public bool IsClosed => Pts.Count > 2 && Pts[0].DistanceTo(Pts[Pts.Count - 1]) <= Polygons.Tolerance;
         public Point3d PointAtStart => Pts.Count > 0 ? Pts[0] : Point3d.Unset;
         public Point3d PointAtEnd => Pts.Count > 0 ? Pts[Pts.Count - 1] : Point3d.Unset;
         public Vector3d TangentAtStart => TangentAt(Domain.T0);
-        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
 
         private int SegmentAt(double t, out double local)
         {
@@ -135,17 +133,9 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
-
         public Point3d PointAtNormalizedLength(double length)
         {
             LengthParameter(Polygons.Clamp(length) * GetLength(), out double t);
-            return PointAt(t);
-        }
-
-        public Point3d PointAtLength(double length)
-        {
-            LengthParameter(Math.Max(0, Math.Min(GetLength(), length)), out double t);
             return PointAt(t);
         }
 
@@ -410,7 +400,6 @@ namespace Rhino.Geometry
     public class PolylineCurve : Curve
     {
         public PolylineCurve(IEnumerable<Point3d> points) : base(points, false) { }
-        public int PointCount => Pts.Count;
         public Point3d Point(int index) => Pts[index];
         public Polyline ToPolyline() => new Polyline(Pts);
     }

@@ -27,7 +27,6 @@ namespace Rhino
         public static RhinoDoc CreateHeadless(string modelTemplateFileName) => new RhinoDoc();
 
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
         public DocObjects.Tables.LayerTable Layers { get; }
         public DocObjects.Tables.ObjectTable Objects { get; }
         public DocObjects.Tables.ViewTable Views { get; }
@@ -75,7 +74,6 @@ namespace Rhino.DocObjects
     {
         public int LayerIndex { get; set; }
         public ObjectColorSource ColorSource { get; set; }
-        public Color ObjectColor { get; set; } = Color.Black;
     }
 
     public class RhinoObject
@@ -151,8 +149,6 @@ namespace Rhino.DocObjects
             public Guid AddCurve(Curve curve) => Add(curve?.DuplicateCurve(), null);
             public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve?.DuplicateCurve(), attributes);
             public Guid AddText(TextEntity text, ObjectAttributes attributes) => Add(text, attributes);
-            public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
-            public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
 
             public RhinoObject[] FindByLayer(Layer layer) => layer == null ? new RhinoObject[0] : _objects.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
 

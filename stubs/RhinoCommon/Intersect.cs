@@ -12,13 +12,9 @@ namespace Rhino.Geometry.Intersect
         public bool IsPoint => !IsOverlap;
         public bool IsOverlap { get; internal set; }
         public Point3d PointA { get; internal set; }
-        public Point3d PointA2 { get; internal set; }
-        public Point3d PointB { get; internal set; }
-        public Point3d PointB2 { get; internal set; }
         public double ParameterA { get; internal set; }
         public double ParameterB { get; internal set; }
         public Interval OverlapA { get; internal set; }
-        public Interval OverlapB { get; internal set; }
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>
@@ -55,23 +51,22 @@ namespace Rhino.Geometry.Intersect
                         var p0 = la.PointAt(lo); var p1 = la.PointAt(Math.Max(lo, hi));
                         double ta0 = Param(curveA, i, lo), ta1 = Param(curveA, i, Math.Max(lo, hi));
                         curveB.ClosestPoint(p0, out double tb0);
-                        curveB.ClosestPoint(p1, out double tb1);
                         bool overlap = p0.DistanceTo(p1) > tolerance;
                         Add(events, new IntersectionEvent
                         {
-                            IsOverlap = overlap, PointA = p0, PointA2 = p1, PointB = p0, PointB2 = p1,
-                            ParameterA = ta0, ParameterB = tb0, OverlapA = new Interval(ta0, ta1), OverlapB = new Interval(tb0, tb1),
+                            IsOverlap = overlap, PointA = p0,
+                            ParameterA = ta0, ParameterB = tb0, OverlapA = new Interval(ta0, ta1),
                         }, tolerance);
                         continue;
                     }
                     double d = Polygons.SegmentSegment(a[i], a[i + 1], b[j], b[j + 1], out double s, out double t);
                     if (d > tolerance) continue;
-                    var pa = a[i] + da * s; var pb = b[j] + db * t;
+                    var pa = a[i] + da * s;
                     double pA = Param(curveA, i, s), pB = Param(curveB, j, t);
                     Add(events, new IntersectionEvent
                     {
-                        PointA = pa, PointA2 = pa, PointB = pb, PointB2 = pb, ParameterA = pA, ParameterB = pB,
-                        OverlapA = new Interval(pA, pA), OverlapB = new Interval(pB, pB),
+                        PointA = pa, ParameterA = pA, ParameterB = pB,
+                        OverlapA = new Interval(pA, pA),
                     }, tolerance);
                 }
             return new CurveIntersections(events.OrderBy(e => e.ParameterA).ToList());
@@ -82,7 +77,7 @@ namespace Rhino.Geometry.Intersect
         private static void Add(List<IntersectionEvent> events, IntersectionEvent e, double tolerance)
         {
             // a crossing at a shared vertex is found on both segments: keep it once
-            if (!e.IsOverlap && events.Any(x => x.PointA.DistanceTo(e.PointA) <= tolerance && x.PointB.DistanceTo(e.PointB) <= tolerance)) return;
+            if (!e.IsOverlap && events.Any(x => x.PointA.DistanceTo(e.PointA) <= tolerance && Math.Abs(x.ParameterB - e.ParameterB) <= 1e-9)) return;
             events.Add(e);
         }
 
@@ -138,13 +133,6 @@ namespace Rhino.Geometry.Intersect
             var target = (surface.WholeShape ?? surface.ToBrep()).FaceData;
             intersectionCurves = BrepBrepSegments(brep.FaceData, target, tolerance);
             return true;
-        }
-
-        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
-        {
-            intersectionPoints = new Point3d[0];
-            intersectionCurves = brepA == null || brepB == null ? new Curve[0] : BrepBrepSegments(brepA.FaceData, brepB.FaceData, tolerance);
-            return brepA != null && brepB != null;
         }
 
         private static Curve[] BrepBrepSegments(List<FaceData> facesA, List<FaceData> facesB, double tolerance)

@@ -74,17 +74,6 @@ namespace Rhino.Geometry
             return new Point2d(d * plane.XAxis, d * plane.YAxis);
         }
 
-        public static double SignedArea2d(IList<Point2d> p)
-        {
-            double a = 0;
-            for (int i = 0; i < p.Count; i++)
-            {
-                var q = p[i]; var r = p[(i + 1) % p.Count];
-                a += q.X * r.Y - r.X * q.Y;
-            }
-            return a / 2;
-        }
-
         /// <summary>1 inside, 0 on the boundary (within tol), -1 outside.</summary>
         public static int Contains2d(IList<Point2d> poly, Point2d p, double tol)
         {

@@ -13,7 +13,6 @@ namespace Rhino
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public const double SqrtEpsilon = 1.490116119385000000e-8;
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static bool EpsilonEquals(double a, double b, double epsilon) => Math.Abs(a - b) <= epsilon;
     }
@@ -73,10 +72,7 @@ namespace Rhino.Geometry
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double SquareLength => X * X + Y * Y + Z * Z;
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsTiny(double tol = RhinoMath.ZeroTolerance) => Math.Abs(X) <= tol && Math.Abs(Y) <= tol && Math.Abs(Z) <= tol;
         public bool Unitize()
         {
             double l = Length;
@@ -86,7 +82,6 @@ namespace Rhino.Geometry
         }
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform xf) { this = xf * this; }
-        public bool Rotate(double angle, Vector3d axis) { Transform(Geometry.Transform.Rotation(angle, axis, Point3d.Origin)); return true; }
         public bool PerpendicularTo(Vector3d v)
         {
             var a = Math.Abs(v.X) < 0.9 ? XAxis : YAxis;
@@ -101,11 +96,6 @@ namespace Rhino.Geometry
             if (c >= Math.Cos(angleTolerance)) return 1;
             if (c <= -Math.Cos(angleTolerance)) return -1;
             return 0;
-        }
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance = Math.PI / 180)
-        {
-            double l = Length * other.Length;
-            return l > 0 && Math.Abs((this * other) / l) <= Math.Sin(angleTolerance);
         }
         public bool EpsilonEquals(Vector3d o, double e) => Math.Abs(X - o.X) <= e && Math.Abs(Y - o.Y) <= e && Math.Abs(Z - o.Z) <= e;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
@@ -153,8 +143,6 @@ namespace Rhino.Geometry
         public double Mid => (T0 + T1) / 2;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
-        public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public override string ToString() => $"{T0} To {T1}";
     }
 
@@ -186,8 +174,6 @@ namespace Rhino.Geometry
         public Plane(Plane other) { this = other; }
 
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
-        public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-        public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
         public Vector3d Normal => ZAxis;
@@ -211,13 +197,6 @@ namespace Rhino.Geometry
 
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
 
-        public bool RemapToPlaneSpace(Point3d p, out Point3d mapped)
-        {
-            var d = p - Origin;
-            mapped = new Point3d(d * XAxis, d * YAxis, d * ZAxis);
-            return true;
-        }
-
         public bool Transform(Transform xf)
         {
             var o = xf * Origin;
@@ -233,29 +212,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
-
-        public double[] GetPlaneEquation() => new[] { ZAxis.X, ZAxis.Y, ZAxis.Z, -(ZAxis * new Vector3d(Origin)) };
-
-        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane)
-        {
-            var pts = points.ToList();
-            plane = Unset;
-            if (pts.Count < 3) return PlaneFitResult.Failure;
-            var c = new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
-            var n = Vector3d.Zero;
-            for (int i = 0; i < pts.Count; i++)
-            {
-                var a = pts[i]; var b = pts[(i + 1) % pts.Count];
-                n += new Vector3d((a.Y - b.Y) * (a.Z + b.Z), (a.Z - b.Z) * (a.X + b.X), (a.X - b.X) * (a.Y + b.Y));
-            }
-            if (!n.Unitize()) return PlaneFitResult.Failure;
-            plane = new Plane(c, n);
-            return PlaneFitResult.Success;
-        }
     }
-
-    public enum PlaneFitResult { Success = 0, Inconclusive = 1, Failure = -1 }
 
     public struct Line
     {
@@ -331,28 +288,8 @@ namespace Rhino.Geometry
             return best;
         }
         public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
-        public Point3d CenterPoint()
-        {
-            if (Count == 0) return Point3d.Unset;
-            var pts = IsClosed ? this.Take(Count - 1).ToList() : this.ToList();
-            return new Point3d(pts.Average(q => q.X), pts.Average(q => q.Y), pts.Average(q => q.Z));
-        }
         public void Transform(Transform xf) { for (int i = 0; i < Count; i++) this[i] = xf * this[i]; }
-        public int DeleteShortSegments(double tolerance)
-        {
-            int removed = 0;
-            for (int i = Count - 1; i > 0; i--)
-                if (this[i].DistanceTo(this[i - 1]) <= tolerance && Count > 2) { RemoveAt(i == Count - 1 ? i - 1 : i); removed++; }
-            return removed;
-        }
-        public int CollapseShortSegments(double tolerance) => DeleteShortSegments(tolerance);
-        public void ReduceSegments(double tolerance)
-        {
-            for (int i = Count - 2; i >= 1 && Count > 3; i--)
-                if (new Line(this[i - 1], this[i + 1]).DistanceTo(this[i], true) <= tolerance) RemoveAt(i);
-        }
         public Polyline Duplicate() => new Polyline(this);
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
         public BoundingBox BoundingBox => new BoundingBox(this);
     }
@@ -515,13 +452,6 @@ namespace Rhino.Geometry
             to.M03 = -(plane1.XAxis * o); to.M13 = -(plane1.YAxis * o); to.M23 = -(plane1.ZAxis * o);
             return to * from;
         }
-
-        public static Transform PlanarProjection(Plane plane)
-        {
-            return Scale(plane, 1, 1, 0);
-        }
-
-        public static Transform Mirror(Plane plane) => Scale(plane, 1, 1, -1);
 
         public double this[int row, int col]
         {
