@@ -86,8 +86,6 @@ namespace Rhino.Geometry
 
         internal Brep(IEnumerable<FaceData> faces) { FaceData = faces.ToList(); }
 
-        private static double Tol => RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
-
         public Collections.BrepFaceList Faces => new Collections.BrepFaceList(Enumerable.Range(0, FaceData.Count).Select(i => new BrepFace(this, i)));
 
         public List<BrepEdge> Edges
@@ -537,7 +535,7 @@ namespace Rhino.Geometry
 
         public static Curve[] CreateContourCurves(Brep brepToContour, Plane sectionPlane)
         {
-            double tol = Tol;
+            double tol = Polygons.DocumentTolerance;
             var segments = new List<Line>();
             var keys = new HashSet<string>();
             foreach (var f in brepToContour.FaceData)
@@ -629,21 +627,16 @@ namespace Rhino.Geometry
             return b;
         }
 
-        /// <summary>The open surface swept by a polyline along a vector (no caps).</summary>
+        /// <summary>The surface swept by a polyline along a vector; a closed polyline with cap gives the solid.</summary>
         internal static Brep ExtrudeCurve(IList<Point3d> pts, Vector3d v, bool cap)
         {
+            if (cap && pts.Count > 3 && pts[0].DistanceTo(pts[pts.Count - 1]) <= Polygons.Tolerance)
+                return Extrude(new FaceData(new[] { new Polyline(pts) }), v);
             var faces = new List<FaceData>();
             for (int i = 0; i + 1 < pts.Count; i++)
                 if (pts[i].DistanceTo(pts[i + 1]) > 1e-12)
                     faces.Add(new FaceData(new[] { new Polyline { pts[i], pts[i + 1], pts[i + 1] + v, pts[i] + v } }));
-            var b = new Brep(faces);
-            if (cap && pts.Count > 3 && pts[0].DistanceTo(pts[pts.Count - 1]) <= Polygons.Tolerance)
-            {
-                var f = new FaceData(new[] { new Polyline(pts) });
-                var solid = Extrude(f, v);
-                return solid;
-            }
-            return b;
+            return new Brep(faces);
         }
     }
 
@@ -683,8 +676,6 @@ namespace Rhino.Geometry
             plane = Frame;
             return plane.IsValid;
         }
-
-        public bool IsPlanar() => true;
 
         public bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
@@ -770,7 +761,7 @@ namespace Rhino.Geometry
 
         public PointFaceRelation IsPointOnFace(double u, double v)
         {
-            int c = Polygons.ContainsInFace(Data.Plane, Data.Loops, PointAt(u, v), RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
+            int c = Polygons.ContainsInFace(Data.Plane, Data.Loops, PointAt(u, v), Polygons.DocumentTolerance);
             return c > 0 ? PointFaceRelation.Interior : c == 0 ? PointFaceRelation.Boundary : PointFaceRelation.Exterior;
         }
     }

@@ -24,15 +24,12 @@ namespace Rhino.Geometry
         public abstract GeometryBase Duplicate();
         public abstract bool Transform(Transform xform);
         public abstract BoundingBox GetBoundingBox(bool accurate);
-        public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
     }
 
     public class Curve : GeometryBase
     {
         internal List<Point3d> Pts = new List<Point3d>();
         internal List<double> Ts = new List<double>();
-
-        internal Curve() { }
 
         internal Curve(IEnumerable<Point3d> points, bool byLength)
         {
@@ -50,13 +47,6 @@ namespace Rhino.Geometry
         {
             var pts = points.ToList();
             return pts.Count == 2 ? new LineCurve(pts[0], pts[1]) : (Curve)new PolylineCurve(pts);
-        }
-
-        private Curve Copy(IEnumerable<Point3d> pts, IEnumerable<double> ts)
-        {
-            var c = (Curve)MemberwiseClone();
-            c.Pts = pts.ToList(); c.Ts = ts.ToList();
-            return c;
         }
 
         public Interval Domain
@@ -165,7 +155,7 @@ namespace Rhino.Geometry
             return Pts.Count >= 2;
         }
 
-        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, Polygons.DocumentTolerance);
 
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -174,9 +164,7 @@ namespace Rhino.Geometry
             return ok;
         }
 
-        public bool IsPlanar() => Polygons.IsPlanar(Pts, 0.001, out _);
-
-        public bool IsLinear() => IsLinear(RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
+        public bool IsLinear() => IsLinear(Polygons.DocumentTolerance);
 
         public bool IsLinear(double tolerance)
         {
@@ -205,7 +193,12 @@ namespace Rhino.Geometry
 
         public override GeometryBase Duplicate() => DuplicateCurve();
 
-        public Curve DuplicateCurve() => Copy(Pts, Ts);
+        public Curve DuplicateCurve()
+        {
+            var c = (Curve)MemberwiseClone();
+            c.Pts = Pts.ToList(); c.Ts = Ts.ToList();
+            return c;
+        }
 
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(Pts) { Ts = Ts.ToList() };
 
@@ -329,9 +322,9 @@ namespace Rhino.Geometry
             return c > 0 ? PointContainment.Inside : c == 0 ? PointContainment.Coincident : PointContainment.Outside;
         }
 
-        public PointContainment Contains(Point3d testPoint) => Contains(testPoint, Plane.WorldXY, RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
+        public PointContainment Contains(Point3d testPoint) => Contains(testPoint, Plane.WorldXY, Polygons.DocumentTolerance);
 
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001);
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, Polygons.DocumentTolerance);
 
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
         {

@@ -10,12 +10,15 @@ namespace Rhino.Geometry
     {
         public const double Tolerance = 1e-6;
 
+        /// <summary>The active document's absolute tolerance, as Rhino's overloads without one use.</summary>
+        public static double DocumentTolerance => RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
+
         /// <summary>Newell normal of a polygon (closed or not), not unitized: its length is twice the area.</summary>
         public static Vector3d Normal(IList<Point3d> pts)
         {
             var n = Vector3d.Zero;
-            int count = Open(pts).Count;
             var p = Open(pts);
+            int count = p.Count;
             for (int i = 0; i < count; i++)
             {
                 var a = p[i]; var b = p[(i + 1) % count];

@@ -24,7 +24,6 @@ namespace Rhino.Geometry
     {
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(Point3d p) : this(p.X, p.Y, p.Z) { }
         public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
@@ -65,7 +64,6 @@ namespace Rhino.Geometry
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Vector3d(Point3d p) : this(p.X, p.Y, p.Z) { }
-        public Vector3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
@@ -169,10 +167,6 @@ namespace Rhino.Geometry
             YAxis = Vector3d.CrossProduct(ZAxis, XAxis); YAxis.Unitize();
         }
 
-        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
-
-        public Plane(Plane other) { this = other; }
-
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
         public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
@@ -180,8 +174,6 @@ namespace Rhino.Geometry
         public bool IsValid => Origin.IsValid && ZAxis.IsValid && ZAxis.Length > 0.5;
 
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-        public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
-
         public bool ClosestParameter(Point3d p, out double s, out double t)
         {
             var d = p - Origin;
@@ -206,25 +198,15 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public bool Flip()
-        {
-            var x = XAxis; XAxis = YAxis; YAxis = x; ZAxis = -ZAxis;
-            return true;
-        }
-
     }
 
     public struct Line
     {
         public Point3d From, To;
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
         public Line(Point3d start, Vector3d span) : this(start, start + span) { }
-        public Line(Point3d start, Vector3d direction, double length) : this(start, start + UnitOf(direction) * length) { }
-        private static Vector3d UnitOf(Vector3d v) { v.Unitize(); return v; }
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent => UnitOf(Direction);
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public Point3d PointAt(double t) => From + (To - From) * t;
         public double ClosestParameter(Point3d p)
@@ -241,14 +223,6 @@ namespace Rhino.Geometry
         }
         public double DistanceTo(Point3d p, bool limitToFiniteSegment) => ClosestPoint(p, limitToFiniteSegment).DistanceTo(p);
         public bool Transform(Transform xf) { From = xf * From; To = xf * To; return true; }
-        public bool Extend(double startLength, double endLength)
-        {
-            var u = UnitTangent;
-            From -= u * startLength; To += u * endLength;
-            return true;
-        }
-        public void Flip() { var f = From; From = To; To = f; }
-        public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
         public LineCurve ToNurbsCurve() => new LineCurve(this);
         public override string ToString() => $"{From} -> {To}";
     }
@@ -257,13 +231,10 @@ namespace Rhino.Geometry
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public Polyline(int capacity) : base(capacity) { }
         public bool IsValid => Count >= 2;
         public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-        public Point3d First => this[0];
-        public Point3d Last => this[Count - 1];
         public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
         public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         public Point3d PointAt(double t)
@@ -289,9 +260,7 @@ namespace Rhino.Geometry
         }
         public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
         public void Transform(Transform xf) { for (int i = 0; i < Count; i++) this[i] = xf * this[i]; }
-        public Polyline Duplicate() => new Polyline(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
-        public BoundingBox BoundingBox => new BoundingBox(this);
     }
 
     public struct BoundingBox
@@ -305,12 +274,10 @@ namespace Rhino.Geometry
             foreach (var p in points) Union(p);
         }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-        public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => new Point3d((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public Vector3d Diagonal => Max - Min;
         public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
-        public double Area => IsValid ? 2 * (Diagonal.X * Diagonal.Y + Diagonal.Y * Diagonal.Z + Diagonal.Z * Diagonal.X) : 0;
         public void Union(Point3d p)
         {
             if (!IsValid) { Min = p; Max = p; return; }
@@ -343,8 +310,6 @@ namespace Rhino.Geometry
             Min = new Point3d(Min.X - x, Min.Y - y, Min.Z - z);
             Max = new Point3d(Max.X + x, Max.Y + y, Max.Z + z);
         }
-        public Point3d ClosestPoint(Point3d p) => new Point3d(Math.Max(Min.X, Math.Min(Max.X, p.X)), Math.Max(Min.Y, Math.Min(Max.Y, p.Y)), Math.Max(Min.Z, Math.Min(Max.Z, p.Z)));
-        public Point3d Corner(bool minX, bool minY, bool minZ) => new Point3d(minX ? Min.X : Max.X, minY ? Min.Y : Max.Y, minZ ? Min.Z : Max.Z);
         public Point3d[] GetCorners() => new[]
         {
             new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
@@ -356,7 +321,6 @@ namespace Rhino.Geometry
             this = new BoundingBox(GetCorners().Select(c => xf * c));
             return true;
         }
-        public Brep ToBrep() => IsValid ? Brep.CreateFromBox(this) : null;
         public override string ToString() => $"{Min} - {Max}";
     }
 
@@ -366,23 +330,9 @@ namespace Rhino.Geometry
         public Interval X, Y;
         public Rectangle3d(Plane plane, double width, double height) { Plane = plane; X = new Interval(0, width); Y = new Interval(0, height); }
         public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
-        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
-        {
-            Plane = plane;
-            plane.ClosestParameter(cornerA, out double a0, out double a1);
-            plane.ClosestParameter(cornerB, out double b0, out double b1);
-            X = new Interval(a0, b0); Y = new Interval(a1, b1);
-        }
-        public double Width => Math.Abs(X.Length);
-        public double Height => Math.Abs(Y.Length);
-        public double Area => Width * Height;
-        public bool IsValid => Plane.IsValid && Width > 0 && Height > 0;
-        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid);
         public Point3d Corner(int index) => index == 0 ? Plane.PointAt(X.T0, Y.T0) : index == 1 ? Plane.PointAt(X.T1, Y.T0) : index == 2 ? Plane.PointAt(X.T1, Y.T1) : Plane.PointAt(X.T0, Y.T1);
         public Polyline ToPolyline() => new Polyline { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) };
         public PolylineCurve ToNurbsCurve() => new PolylineCurve(ToPolyline());
-        public BoundingBox BoundingBox => new BoundingBox(ToPolyline());
-        public bool Transform(Transform xf) { Plane.Transform(xf); return true; }
     }
 
     public struct Transform
