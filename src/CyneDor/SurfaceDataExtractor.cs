@@ -2,6 +2,7 @@ using Grasshopper;
 using Grasshopper.Kernel.Data;
 using Newtonsoft.Json;
 using Rhino.Geometry;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -47,7 +48,7 @@ namespace CyneDor
                         {
                             Vector3d normal = face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid);
                             if (face.OrientationIsReversed) normal.Reverse();
-                            result.Add(new SurfaceData { Branch = path.ToString(), Vector = $"{normal.X:0.######},{normal.Y:0.######},{normal.Z:0.######}" });
+                            result.Add(new SurfaceData { Branch = path.ToString(), Vector = FormattableString.Invariant($"{normal.X:0.######},{normal.Y:0.######},{normal.Z:0.######}") });
                         }
                 return result;
             }
@@ -62,7 +63,7 @@ namespace CyneDor
                             {
                                 Curve crv = loop.To3dCurve();
                                 if (crv == null || !crv.TryGetPolyline(out Polyline pl)) continue;
-                                string vertices = string.Join(";", pl.Select(p => $"{p.X:0.###},{p.Y:0.###},{p.Z:0.###}"));
+                                string vertices = string.Join(";", pl.Select(p => FormattableString.Invariant($"{p.X:0.###},{p.Y:0.###},{p.Z:0.###}")));
                                 result.Add(new CurveData { Branch = path.ToString(), Vertices = vertices, LoopType = loop.LoopType.ToString() });
                             }
                 return result;

@@ -6,6 +6,7 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -479,7 +480,8 @@ namespace melmevan
 
             string toleranceText = LaserToleranceInput.Text.Trim();
             double laserTolerance;
-            double.TryParse(toleranceText, out laserTolerance);
+            if (!double.TryParse(toleranceText, NumberStyles.Float, CultureInfo.InvariantCulture, out laserTolerance))
+                double.TryParse(toleranceText, out laserTolerance);
 
             // gh_brep
             DataTree<Brep> terrainTree = TerrainList.Count > 0

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -301,14 +302,16 @@ namespace melmevan
 
         private TextBox BuildSizeBox(RowItem item, string field, string placeholder)
         {
+            string stored = field == "L" ? item.L : field == "W" ? item.W : item.T;
+            bool hasValue = !string.IsNullOrEmpty(stored) && stored != placeholder;
             var tb = new TextBox
             {
                 Width = 55,
                 Style = (Style)FindResource("InputBox"),
                 Margin = new Thickness(0, 0, 3, 0),
                 Tag = placeholder,
-                Text = placeholder,
-                Foreground = new SolidColorBrush(Color.FromRgb(136, 136, 136))
+                Text = hasValue ? stored : placeholder,
+                Foreground = hasValue ? new SolidColorBrush(Colors.Black) : new SolidColorBrush(Color.FromRgb(136, 136, 136))
             };
             tb.GotFocus += SizeBox_GotFocus;
             tb.LostFocus += SizeBox_LostFocus;
@@ -528,7 +531,8 @@ namespace melmevan
             }
 
             double.TryParse(CurveDistanceInput.Text.Trim(), out double curveDistance);
-            double.TryParse(LaserToleranceInput.Text.Trim(), out double laserTolerance);
+            if (!double.TryParse(LaserToleranceInput.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double laserTolerance))
+                double.TryParse(LaserToleranceInput.Text.Trim(), out laserTolerance);
 
             DataTree<Brep> wall_1_Tree = WallList.Count > 0 ? GetBrepsFromLayer(WallList[0].SelectedLayer) : new DataTree<Brep>();
             DataTree<Brep> wall_2_Tree = WallList.Count > 1 ? GetBrepsFromLayer(WallList[1].SelectedLayer) : new DataTree<Brep>();

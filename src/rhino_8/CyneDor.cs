@@ -93,7 +93,7 @@ namespace CyneDor
                     var parameters = new List<double>();
                     foreach (var pt in cornerPts)
                     {
-                        if (crv.ClosestPoint(pt, out double t))
+                        if (crv.ClosestPoint(pt, out double t, Tol()))
                         {
                             parameters.Add(t);
                         }
@@ -156,7 +156,7 @@ namespace CyneDor
 
 
 
-        internal static (DataTree<Brep> filteredBrep, DataTree<Curve> filteredCurve, DataTree<Curve> filteredOnlyCurve, DataTree<Curve> filteredFourSquare)
+        internal static (DataTree<Brep> filteredBrep, DataTree<Curve> filteredOnlyCurve, DataTree<Curve> filteredCurve, DataTree<Curve> filteredFourSquare)
             CleanedCrv(DataTree<Brep> Crvsrf, DataTree<Curve> onlycrv, DataTree<Curve> line)
         {
             DataTree<int> DiscretCrv = new DataTree<int>();

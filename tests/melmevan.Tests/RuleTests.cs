@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -170,6 +171,60 @@ namespace melmevan.Tests
             Assert.Equal(new[] { "Outer", "Inner" }, slab.Select(c => (string)c["LoopType"]));
             Assert.Contains("4,4,0", (string)slab[1]["Vertices"]);
             Assert.Contains("6,6,0", (string)slab[1]["Vertices"]);
+        }
+
+        [Fact]
+        public void SurfaceDataExtractorWritesDotDecimalsWhateverTheMachinesCulture()
+        {
+            Models.NewDoc();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var roof = JArray.Parse(SharedMethods.SurfaceDataExtractor.ExtractRoof(Models.Tree(Models.Face(new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 10), new Point3d(0, 10, 10)))));
+                var slab = JArray.Parse(SharedMethods.SurfaceDataExtractor.ExtractSlab(Models.Tree(FlatWithHole(10, 4.5, 6))));
+
+                Assert.Equal("0,-0.707107,0.707107", (string)roof[0]["Vector"]);
+                Assert.Equal("4.5,4.5,0;4.5,6,0;6,6,0;6,4.5,0;4.5,4.5,0", (string)slab[1]["Vertices"]);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void CornersAreSortedByTheAngleBetweenTheirTwoEdges()
+        {
+            var poly = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 5, 0), new Point3d(-5, 5, 0), new Point3d(0, 0, 0) });
+            var corners = new DataTree<(Point3d, int, int, Polyline)>();
+            corners.Add((poly[0], 0, 4, poly), new GH_Path(0));
+            corners.Add((poly[1], 1, 4, poly), new GH_Path(0));
+            corners.Add((poly[3], 3, 4, poly), new GH_Path(0));
+
+            var (right, acute, obtuse, _, _, _) = SharedMethods.IsRightAngle(corners);
+
+            Assert.Equal(new Point3d(10, 0, 0), right.AllData().Single());
+            Assert.Equal(new Point3d(-5, 5, 0), acute.AllData().Single());
+            Assert.Equal(new Point3d(0, 0, 0), obtuse.AllData().Single());
+        }
+
+        [Fact]
+        public void OutlinesSplitOnlyAtTheirOwnCorners()
+        {
+            var branch = new DataTree<Brep>();
+            branch.AddRange(new[] { Flat(10, 10), Models.Face(new Point3d(20, 0, 0), new Point3d(30, 0, 0), new Point3d(25, 8, 0)) }, new GH_Path(0));
+            var corners = new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0), new Point3d(20, 0, 0), new Point3d(30, 0, 0), new Point3d(25, 8, 0) };
+
+            var (curves, lines) = SharedMethods.LineLookLikeCrv(branch);
+
+            var pieces = curves.AllData().Concat(lines.AllData()).ToList();
+            Assert.Equal(5, pieces.Count);
+            foreach (var piece in pieces)
+            {
+                Assert.Contains(corners, c => c.DistanceTo(piece.PointAtStart) < 1e-6);
+                Assert.Contains(corners, c => c.DistanceTo(piece.PointAtEnd) < 1e-6);
+            }
         }
 
         [Fact]

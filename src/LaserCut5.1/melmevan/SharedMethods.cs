@@ -384,7 +384,7 @@ namespace CyneDor
 
 
 
-        internal static (DataTree<Brep> wallFlat, DataTree<Brep> wallCapFlat, DataTree<Brep> wallDivider_Flat, DataTree<Brep> junctionFlat, DataTree<Brep> slotFlat, DataTree<Brep> wallSrf) ProcessWall(
+        internal static (DataTree<Brep> wallFlat, DataTree<Brep> dividerLine, DataTree<Brep> junctionFlat, DataTree<Brep> wallDivider_Flat, DataTree<Brep> slotFlat, DataTree<Brep> wallSrf) ProcessWall(
             DataTree<Brep> inputTree,
             double material_length,
             double material_width,

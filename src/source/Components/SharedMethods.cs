@@ -363,7 +363,7 @@ namespace CyneDor
                         if (angle > 0.01)
                         {
                             Point3d basePoint = outlineCrv.PointAtStart;
-                            double rotateAngle = -Vector3d.VectorAngle(outlineVec, parallelVec);
+                            double rotateAngle = Vector3d.VectorAngle(outlineVec, parallelVec);
 
                             var cross = Vector3d.CrossProduct(outlineVec, parallelVec);
                             if (cross.Z < 0) 

@@ -11,7 +11,7 @@ namespace CyneDor
     internal static partial class SharedMethods
     {
         // --------------------------------------------------------
-        internal static (DataTree<Brep> notBentBrep, DataTree<Curve> connectingCrv, DataTree<Curve> connectingCrvOffset, DataTree<Brep> bentBrep) OffsetLineBySrfAngle(DataTree<Brep> input, double thickness)
+        internal static (DataTree<Brep> bentBrep, DataTree<Curve> connectingCrv, DataTree<Curve> connectingCrvOffset, DataTree<Brep> notBentBrep) OffsetLineBySrfAngle(DataTree<Brep> input, double thickness)
         {
             DataTree<Brep> notBentBrep = new();
             DataTree<Brep> bentBrep = new();

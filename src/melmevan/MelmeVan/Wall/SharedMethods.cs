@@ -446,7 +446,7 @@ namespace CyneDor
                     int prevIndex = (ptIndex == 0) ? totalCount - 1 : ptIndex - 1;
                     int nextIndex = (ptIndex == totalCount - 1) ? 0 : ptIndex + 1;
 
-                    Vector3d dir1 = pt - poly[prevIndex];
+                    Vector3d dir1 = poly[prevIndex] - pt;
                     Vector3d dir2 = poly[nextIndex] - pt;
                     dir1.Unitize(); dir2.Unitize();
 
