@@ -309,7 +309,7 @@ namespace CyneDor
                         Vector3d dirIn = pLine[i] - pLine[i - 1];
                         Vector3d dirOut = pLine[i + 1] - pLine[i];
 
-                        if (dirIn.Length < 2.3283064365386963e-10 || dirOut.Length < 2.3283064365386963e-10)
+                        if (dirIn.Length < RhinoMath.ZeroTolerance || dirOut.Length < RhinoMath.ZeroTolerance)
                         {
                             continue;
                         }
