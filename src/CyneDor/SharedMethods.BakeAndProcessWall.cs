@@ -440,8 +440,8 @@ namespace CyneDor
             //  How to clean enmpty list
             var outPut_Clean_result = CleanedCrv(outPut_right_divideSrv, outPut_LookLikeLine, outPut_NotLookLikeLine);
 
-            DataTree<Curve> outPut_CleanedLine = outPut_Clean_result.Item2;
-            DataTree<Curve> outPut_CleanedLine_low = outPut_Clean_result.Item4;
+            DataTree<Curve> outPut_CleanedLine = outPut_Clean_result.filteredOnlyCurve;
+            DataTree<Curve> outPut_CleanedLine_low = outPut_Clean_result.filteredFourSquare;
 
             // get middle branch line
             DataTree<Curve> line_middle = MiddleCrv(outPut_CleanedLine);
@@ -494,31 +494,29 @@ namespace CyneDor
             // seperate curve by direction
             var (outPut_OfX, outPut_OfY, outPut_OfZ) = SeperateCrv(outPut_sorted);
 
-            var middleXYZ_1 = Divide1Crv(outPut_OfX).Item3;
+            var middleXYZ_1 = Divide1Crv(outPut_OfX).finalLines;
 
-            var middle = DivideMultiCrv(outPut_OfY, outPut_OfZ).Item3;
+            var middle = DivideMultiCrv(outPut_OfY, outPut_OfZ).finalLines;
 
-            var checking_wall = DivideSrf(outPut_right_divideSrv_Brep, middleXYZ_1, middle);
+            var (allCutLines, spliteSrf) = DivideSrf(outPut_right_divideSrv_Brep, middleXYZ_1, middle);
 
-            var (surface_17454253751_1, surface_17454253751_2) = (checking_wall.AllCutLines, checking_wall.SpliteSrf);
-
-            var (upperCrx2, leftCrx2, middleCrx2) = Piece(surface_17454253751_2, surface_17454253751_1);
+            var (upperCrx2, leftCrx2, middleCrx2) = Piece(spliteSrf, allCutLines);
 
             // get square lines
-            DataTree<Curve> squrareLine1 = SquareLine(leftCrx2, surface_17454253751_1);
+            DataTree<Curve> squrareLine1 = SquareLine(leftCrx2, allCutLines);
 
-            var (line_16096376750, line_16096376970, line_16096403480, remain3) = Divide_elseCrv(middleCrx2, surface_17454253751_1);
+            var (crvWithoutAddCutLine, equalCurves, midPoints, remain3) = Divide_elseCrv(middleCrx2, allCutLines);
 
-            var (line_16096396910, line_16097368490, line_16097369380, _) = Splite_elsCrv(middleCrx2, line_16096376750, surface_17454253751_1, line_16096376970);
+            var (filteredSquareLines, crvWithCutLine, splitedLine, _) = Splite_elsCrv(middleCrx2, crvWithoutAddCutLine, allCutLines, equalCurves);
 
             // merge all lines;
             DataTree<Curve> allLine = new DataTree<Curve>();
             allLine.MergeTree(squrareLine1);
-            allLine.MergeTree(line_16096396910);
-            allLine.MergeTree(line_16097368490);
+            allLine.MergeTree(filteredSquareLines);
+            allLine.MergeTree(crvWithCutLine);
             allLine.MergeTree(remain3);
 
-            DataTree<Curve> test_line_Index = Touched_line(line_16097369380, line_16096376970, line_16096403480, allLine, surface_17454253751_1).Item3;
+            DataTree<Curve> test_line_Index = Touched_line(splitedLine, equalCurves, midPoints, allLine, allCutLines).Item3;
 
             DataTree<Curve> all_line_2 = new DataTree<Curve>();
 
@@ -527,9 +525,9 @@ namespace CyneDor
 
 
             // Delect dup curve
-            var line_1588831090 = DelDupCrv(all_line_2);
+            var dupRemovedLine = DelDupCrv(all_line_2);
 
-            var surround_output_2 = Surround_line(upperCrx2, line_1588831090);
+            var surround_output_2 = Surround_line(upperCrx2, dupRemovedLine);
 
             int try_iteration_time = 0;
             DataTree<Curve> final_bridgeCrv = new DataTree<Curve>();
@@ -537,7 +535,7 @@ namespace CyneDor
             do
             {
                 // Forbidden line in middle of surface 
-                DataTree<Curve> temp_outPutcornerLine_Index = ConnectLine(outPut_Curve, line_1588831090, surround_output_2, final_bridgeCrv);
+                DataTree<Curve> temp_outPutcornerLine_Index = ConnectLine(outPut_Curve, dupRemovedLine, surround_output_2, final_bridgeCrv);
 
                 if (temp_outPutcornerLine_Index == null || temp_outPutcornerLine_Index.DataCount == 0) break;
                 final_bridgeCrv.MergeTree(temp_outPutcornerLine_Index);
@@ -554,7 +552,7 @@ namespace CyneDor
             #endregion
 
             DataTree<Curve> CleanLine = CleanCrv(
-                FinalLine(line_1588831090, surround_output_2, final_bridgeCrv)
+                FinalLine(dupRemovedLine, surround_output_2, final_bridgeCrv)
             );
 
             CleanLine.MergeTree(LowerBranch(outPut_CleanedLine_low));
@@ -562,11 +560,11 @@ namespace CyneDor
             DataTree<Surface> extrusion = ExtrudeCrv(CleanLine, boundingBox);
 
             // extrusion top face
-            DataTree<Curve> topFaceOutlines_111 = Border_1(extrusion, inputTree);
-            DataTree<Curve> topFaceOutlines_222 = IntersectVertic(VerticLine(extrusion), inputTree);
+            DataTree<Curve> extrusionOutlines_1 = Border_1(extrusion, inputTree);
+            DataTree<Curve> extrusionOutlines_2 = IntersectVertic(VerticLine(extrusion), inputTree);
 
             DataTree<Brep> wallFace = WallSurface(
-                Border_2(topFaceOutlines_111, topFaceOutlines_222)
+                Border_2(extrusionOutlines_1, extrusionOutlines_2)
             );
 
             DataTree<Brep> wall_core = LowerBranch(Union(
@@ -579,7 +577,7 @@ namespace CyneDor
 
             // cone part
 
-            var baseVerticPt = BaseVerticPt(topFaceOutlines_222, wallFace);
+            var baseVerticPt = BaseVerticPt(extrusionOutlines_2, wallFace);
 
             var (coneBrep, coneBrep_Index) = ConerBrep(baseVerticPt, wallFace, material_thickness);
             DataTree<Brep> connector_core = UnionOneByOne(wall_core, coneBrep, coneBrep_Index);
@@ -613,7 +611,7 @@ namespace CyneDor
             DataTree<(Point3d point, int index, int num, Polyline polyline)> concavePolyline = new DataTree<(Point3d point, int index, int num, Polyline polyline)>();
             concavePolyline.MergeTree(Concave(outPut_OfX_CL).concavePolyline);
             concavePolyline.MergeTree(Concave(outPut_OfY_CL).concavePolyline);
-            concavePolyline.MergeTree(Convex(outPut_OfZ_CL).concavePolyline);
+            concavePolyline.MergeTree(Convex(outPut_OfZ_CL).convexPolyline);
 
             var classify_toalPoint = IsRightAngle(concavePolyline);
 
@@ -707,18 +705,18 @@ namespace CyneDor
                     WideSrf(
                         ClosedOpenBrep(
                             CapBrep(wallCapFlat)), material_thickness
-                    ).Item1, material_thickness
+                    ).wide, material_thickness
                 );
 
             var wall_joinery_intersection = ConnectIntersection_TwoTrees(wall_CrvWall, joinery);
 
-            var type_divider = LowerBranch(SplitByLines_Flat(wall_CrvWall, wall_joinery_intersection.Item1));
+            var type_divider = LowerBranch(SplitByLines_Flat(wall_CrvWall, wall_joinery_intersection.intersectionCurves));
 
             // brep surface
-            DataTree<Brep> wall_lower_divider = LowerBranch(SplitByLines_Flat(joinery, wall_joinery_intersection.Item2));
+            DataTree<Brep> wall_lower_divider = LowerBranch(SplitByLines_Flat(joinery, wall_joinery_intersection.weldCurves));
 
             // do cut flatten
-            var wallDivider_flattenCrv = WideSrf(wall_lower_divider, material_thickness).Item2;
+            var wallDivider_flattenCrv = WideSrf(wall_lower_divider, material_thickness).narrow;
 
             // divider just need lines;
             var type_divider_line = ExtrudeWideSrf_crv(wallDivider_flattenCrv, material_thickness);
@@ -729,7 +727,7 @@ namespace CyneDor
             // wallbster
 
             var wall_handMade_slot = WideSrf(
-                type_divider, material_thickness).Item2;
+                type_divider, material_thickness).narrow;
 
             // manully
             var type_wallBase = ExtrudeWideSrf_wall(wall_handMade_slot, material_thickness);

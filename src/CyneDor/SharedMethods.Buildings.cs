@@ -113,7 +113,7 @@ namespace CyneDor
         }
         internal static DataTree<Brep> Contour_building(DataTree<Brep> input, DataTree<BoundingBox> _boundingbox_building, double thickness)
         {
-            DataTree<Brep> faceongrounds = AngleCalculation(input).Item1;
+            DataTree<Brep> faceongrounds = AngleCalculation(input).upper;
 
             // 1️⃣ 筛选每个分支下Z值最低面
             DataTree<Brep> faceongroundlowest = new DataTree<Brep>();
@@ -176,7 +176,7 @@ namespace CyneDor
         internal static (DataTree<Brep> upper, DataTree<Brep> lower) OffsetThickness(DataTree<Brep> input, double thickness)
         {
             // 提取最高层面
-            DataTree<Brep> faceongrounds = AngleCalculation(input).Item1;
+            DataTree<Brep> faceongrounds = AngleCalculation(input).upper;
 
             DataTree<Brep> faceongroundHighest = new DataTree<Brep>();
             foreach (var path in faceongrounds.Paths)

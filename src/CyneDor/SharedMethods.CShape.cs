@@ -311,7 +311,7 @@ namespace CyneDor
         // 自定义接口：Rhino 选取并整理宽面与窄面（原 WideSrf method）
         internal static (DataTree<Brep> wide, DataTree<Brep> narrow) WideSrf(DataTree<Brep> capBrep, double wall_material_thickness)
         {
-            DataTree<Brep> lower = AngleCalculation(UpperBranch<Brep>(capBrep)).Item2;
+            DataTree<Brep> lower = AngleCalculation(UpperBranch<Brep>(capBrep)).mid;
             DataTree<Brep> wide = new DataTree<Brep>();
             DataTree<Brep> narrow = new DataTree<Brep>();
 

@@ -171,7 +171,7 @@ namespace CyneDor
             return (concavePts, StartPt_info);
         }
 
-        internal static (DataTree<Point3d> convexPoint, DataTree<(Point3d, int, int, Polyline)> concavePolyline) Convex(DataTree<Curve> input)
+        internal static (DataTree<Point3d> convexPoint, DataTree<(Point3d, int, int, Polyline)> convexPolyline) Convex(DataTree<Curve> input)
         {
             DataTree<Point3d> convexPts = new DataTree<Point3d>();
             DataTree<(Point3d, int, int, Polyline)> StartPt_info = new DataTree<(Point3d, int, int, Polyline)>();
@@ -356,11 +356,11 @@ namespace CyneDor
             var concave = Concave(Out);
             var convex = Convex(In);
 
-            startPts.MergeTree(concave.Item1);
-            startPts.MergeTree(convex.Item1);
+            startPts.MergeTree(concave.concavePoint);
+            startPts.MergeTree(convex.convexPoint);
 
-            StartPt_info.MergeTree(concave.Item2);
-            StartPt_info.MergeTree(convex.Item2);
+            StartPt_info.MergeTree(concave.concavePolyline);
+            StartPt_info.MergeTree(convex.convexPolyline);
 
             DataTree<Curve> combined = new DataTree<Curve>();
             combined.MergeTree(Out);

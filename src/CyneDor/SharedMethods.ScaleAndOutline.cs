@@ -171,8 +171,8 @@ namespace CyneDor
 
             // Extract all horizontal breps z height, only return 2 tree for windows and slab
             DataTree<Brep> exceptVertical = new DataTree<Brep>();
-            exceptVertical.MergeTree(AngleCalculation(input).Item1);
-            exceptVertical.MergeTree(AngleCalculation(input).Item3);
+            exceptVertical.MergeTree(AngleCalculation(input).upper);
+            exceptVertical.MergeTree(AngleCalculation(input).lower);
 
             // Create crossline from closed breps to get topmost level
             DataTree<Curve> crossline = new DataTree<Curve>();
