@@ -52,15 +52,12 @@ namespace melmevan
       {
           progress?.Report(10);
 
-          var (terrainsTemp, buildingsTree_scaled, _, _, _, _, _,
-                              _, _, _, baseBbox, _, extrudeBboxesTravel, _, _, _, _) =
+          var (terrains, buildingsTree_scaled, _, _, _, _, _,
+                              _, _, _, bbox, _, extrudeBboxes, _, _, _, _) =
               SharedMethods.ScaleAndMove(
                   terrainTree, buildingsTree, null, null, null, null, null, null, null, null,
                   scale);
 
-          var terrains = terrainsTemp;
-          var extrudeBboxes = extrudeBboxesTravel;
-          var bbox = baseBbox;
 
           progress?.Report(30);
 
@@ -188,7 +185,7 @@ namespace melmevan
                   var wallRects = SharedMethods.BuildWallRects(
                                       outsolatesurfaceAll_Crv, building_bbox_height);
 
-                  var wallRects_outlayer_to_max_height = wallRects.Item1;
+                  var wallRects_outlayer_to_max_height = wallRects.rect;
                   var buildings_flat                   = SharedMethods.FlattenBreps(buildinbg_outer_outsolate);
 
                   var (_, office_rect_line_tree,
@@ -196,7 +193,7 @@ namespace melmevan
                        outlyHeighenPolysurface_office,
                        nested_planes) = SharedMethods.NestBuilding(
                            wallRects_outlayer_to_max_height,
-                           wallRects.Item2,
+                           wallRects.frame,
                            buildings_flat,
                            buildings_material_length,
                            buildings_material_width,
@@ -210,11 +207,10 @@ namespace melmevan
                                                               laser_tolerance),
                                                           "y", yMove);
 
-                  var (AllLayer_TopLayer_filletandbevelandbreak_crv,
-                       AllLayer_TopLayer_filletandbevelandbreak_srf) =
+                  var (wallEngrave, wallCut) =
                       SharedMethods.BuildWallEngraveAndCut(
                           nested_planes,
-                          wallRects.Item3,
+                          wallRects.height,
                           outsolateAllCrvVertexDistance,
                           building_bbox_height,
                           laser_tolerance);
@@ -222,7 +218,7 @@ namespace melmevan
                   progress?.Report(69);
 
                   buildings_office.MergeTree(
-                      SharedMethods.MoveObject(AllLayer_TopLayer_filletandbevelandbreak_srf, "y", yMove));
+                      SharedMethods.MoveObject(wallCut, "y", yMove));
 
                   buildings_office.MergeTree(buildings_rect_line);
 
@@ -230,7 +226,7 @@ namespace melmevan
                   office_index_text2     = SharedMethods.MoveObject(office_rect_line_text_tree, "y", yMove);
                   building_label_tree2   = SharedMethods.CreateSheetLabels(office_rectangle_line2, "Buildings", 50.0);
 
-                  extrudeBboxes_move = SharedMethods.MoveObject(AllLayer_TopLayer_filletandbevelandbreak_crv, "y", yMove);
+                  extrudeBboxes_move = SharedMethods.MoveObject(wallEngrave, "y", yMove);
               }
           }
           progress?.Report(70);
@@ -240,8 +236,8 @@ namespace melmevan
           progress?.Report(73);
 
           var (base_outer_loft_and_bases_overlay_office,
-               outterRectangleTree,
-               office_index_text,
+               office_rectangle_line,
+               terrain_office_text,
                _,
                baseSheetMap) = SharedMethods.NestBreps(
                    bases_office, null,
@@ -249,8 +245,6 @@ namespace melmevan
                    terrain_material_width,
                    bbox);
 
-          var office_rectangle_line = outterRectangleTree;
-          var terrain_office_text   = office_index_text;
           var base_label_tree       = SharedMethods.CreateSheetLabels(office_rectangle_line, "Terrain", 50.0);
 
           progress?.Report(78);
@@ -292,7 +286,7 @@ namespace melmevan
 
           progress?.Report(85);
 
-          var (insideGroupLine, outsideGroupLines) = SharedMethods.Sort_InOrOut(all_data_show_on_screen_office);
+          var (outerLoops, innerLoops) = SharedMethods.Sort_InOrOut(all_data_show_on_screen_office);
 
           SharedMethods.ZoomToBrep(terrain_extrude, buildings_extrude);
 
@@ -315,12 +309,12 @@ namespace melmevan
           var colorBlue    = Color.FromArgb(0, 0, 255);
           var colorBlack   = Color.FromArgb(0, 0, 0);
 
-          foreach (var curve in insideGroupLine.AllData())
+          foreach (var curve in outerLoops.AllData())
           {
               _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = curve, Color = colorMagenta });
           }
 
-          foreach (var curve in outsideGroupLines.AllData())
+          foreach (var curve in innerLoops.AllData())
           {
               _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = curve, Color = colorRed });
           }
@@ -367,8 +361,8 @@ namespace melmevan
           progress?.Report(96);
 
           var folder = "LaserCuttingDrawings";
-          SharedMethods.PaintCrv(insideGroupLine, folder, "OutterCrv",    (255, 0,   255));
-          SharedMethods.PaintCrv(outsideGroupLines,  folder, "InnerCrv",     (255, 0,   0));
+          SharedMethods.PaintCrv(outerLoops, folder, "OutterCrv",    (255, 0,   255));
+          SharedMethods.PaintCrv(innerLoops,  folder, "InnerCrv",     (255, 0,   0));
           SharedMethods.PaintCrv(terrain_bottom, folder, "EngraveCrv", (0, 0,   255));
           SharedMethods.PaintCrv(extrudeBboxes_move, folder, "EngraveCrv", (0, 0,   255));
           SharedMethods.PaintCrv(great_rectangle_line, folder, "Rectangle", (0, 0,   0));

@@ -114,23 +114,7 @@ namespace melmevan
             )
         {
             progress?.Report(40);
-            var (new_wall_1Tree, new_wall_2Tree, new_wall_3Tree, new_wall_4Tree, new_wall_5Tree, new_windowTree, new_slab_1Tree, new_slab_2Tree, new_slab_3Tree, new_roofTree, globalBoundingbox, boundingbox_1, boundingbox_2, boundingbox_3, boundingbox_4, boundingbox_5, boundingbox_6) = SharedMethods.ScaleAndMove(wall_1_Tree, wall_2_Tree, wall_3_Tree, wall_4_Tree, wall_5_Tree, window_Tree, slab_1_Tree, slab_2_Tree, slab_3_Tree, roofTree, scale);
-            _boundingbox_wall_1 = boundingbox_1;
-            _boundingbox_wall_2 = boundingbox_2;
-            _boundingbox_wall_3 = boundingbox_3;
-            _boundingbox_wall_4 = boundingbox_4;
-            _boundingbox_wall_5 = boundingbox_5;
-            _boundingbox_window = boundingbox_6;
-            _globalBoundingbox = globalBoundingbox;
-            var wall_1Tree = new_wall_1Tree;
-            var wall_2Tree = new_wall_2Tree;
-            var wall_3Tree = new_wall_3Tree;
-            var wall_4Tree = new_wall_4Tree;
-            var wall_5Tree = new_wall_5Tree;
-            var windowTree = new_windowTree;
-            var slab_1Tree = new_slab_1Tree;
-            var slab_2Tree = new_slab_2Tree;
-            var slab_3Tree = new_slab_3Tree;
+            (var wall_1Tree, var wall_2Tree, var wall_3Tree, var wall_4Tree, var wall_5Tree, var windowTree, var slab_1Tree, var slab_2Tree, var slab_3Tree, var new_roofTree, _globalBoundingbox, _boundingbox_wall_1, _boundingbox_wall_2, _boundingbox_wall_3, _boundingbox_wall_4, _boundingbox_wall_5, _boundingbox_window) = SharedMethods.ScaleAndMove(wall_1_Tree, wall_2_Tree, wall_3_Tree, wall_4_Tree, wall_5_Tree, window_Tree, slab_1_Tree, slab_2_Tree, slab_3_Tree, roofTree, scale);
 
             if (token.IsCancellationRequested) return;
             progress?.Report(45);
@@ -311,17 +295,15 @@ namespace melmevan
             DataTree<Curve> lines_slab = new DataTree<Curve>();
             if (hasSlab1)
             {
-                var (panel_slab_1, sheet_slab_1, slab_1_normal) = SharedMethods.ProcessSlab(slab_1Tree, slab_1_material_thickness, pct => progress?.Report(75 + pct / 100));
-                slab_1_panel = panel_slab_1;
-                slab_1_sheet = sheet_slab_1;
-                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(sheet_slab_1, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
+                (slab_1_panel, slab_1_sheet, var slab_1_normal) = SharedMethods.ProcessSlab(slab_1Tree, slab_1_material_thickness, pct => progress?.Report(75 + pct / 100));
+                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(slab_1_sheet, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
                 double slab_1_global_shift_y = wall_global_shift_y + 600;
                 (panel_nest_slab_1, curve_slab_1, text_slab_1, _, _) = SharedMethods.NestBreps(slab_1_normal, null, slab_1_material_length, slab_1_material_width, _globalBoundingbox);
                 panel_nest_slab_1 = SharedMethods.MoveObject(panel_nest_slab_1, "y", slab_1_global_shift_y);
                 curve_slab_1 = SharedMethods.MoveObject(curve_slab_1, "y", slab_1_global_shift_y);
                 text_slab_1 = SharedMethods.MoveObject(text_slab_1, "y", slab_1_global_shift_y);
                 label_slab_1 = SharedMethods.CreateSheetLabels(curve_slab_1, name_slab_1, 50);
-                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(sheet_slab_1, panel_nest_slab_1, text_slab_1, slab_Bottom_trim));
+                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(slab_1_sheet, panel_nest_slab_1, text_slab_1, slab_Bottom_trim));
                 panel_nest_slab_1 = SharedMethods.OffsetFlatBreps(panel_nest_slab_1, laser_tolerance); // overwrite with offset version
             }
             DataTree<Brep> slab_2_panel = new DataTree<Brep>();
@@ -332,17 +314,15 @@ namespace melmevan
             DataTree<TextEntity> label_slab_2 = null;
             if (hasSlab2)
             {
-                var (panel_slab_2, sheet_slab_2, slab_2_normal) = SharedMethods.ProcessSlab(slab_2Tree, slab_2_material_thickness, pct => progress?.Report(76 + pct / 100));
-                slab_2_panel = panel_slab_2;
-                slab_2_sheet = sheet_slab_2;
-                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(sheet_slab_2, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
+                (slab_2_panel, slab_2_sheet, var slab_2_normal) = SharedMethods.ProcessSlab(slab_2Tree, slab_2_material_thickness, pct => progress?.Report(76 + pct / 100));
+                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(slab_2_sheet, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
                 double slab_2_global_shift_y = wall_global_shift_y + (hasSlab1 ? slab_1_material_width : 0) + 700;
                 (panel_nest_slab_2, curve_slab_2, text_slab_2, _, _) = SharedMethods.NestBreps(slab_2_normal, null, slab_2_material_length, slab_2_material_width, _globalBoundingbox);
                 panel_nest_slab_2 = SharedMethods.MoveObject(panel_nest_slab_2, "y", slab_2_global_shift_y);
                 curve_slab_2 = SharedMethods.MoveObject(curve_slab_2, "y", slab_2_global_shift_y);
                 text_slab_2 = SharedMethods.MoveObject(text_slab_2, "y", slab_2_global_shift_y);
                 label_slab_2 = SharedMethods.CreateSheetLabels(curve_slab_2, name_slab_2, 50);
-                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(sheet_slab_2, panel_nest_slab_2, text_slab_2, slab_Bottom_trim));
+                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(slab_2_sheet, panel_nest_slab_2, text_slab_2, slab_Bottom_trim));
                 panel_nest_slab_2 = SharedMethods.OffsetFlatBreps(panel_nest_slab_2, laser_tolerance);
             }
             DataTree<Brep> slab_3_panel = new DataTree<Brep>();
@@ -353,17 +333,15 @@ namespace melmevan
             DataTree<TextEntity> label_slab_3 = null;
             if (hasSlab3)
             {
-                var (panel_slab_3, sheet_slab_3, slab_3_normal) = SharedMethods.ProcessSlab(slab_3Tree, slab_3_material_thickness, pct => progress?.Report(77 + pct / 100));
-                slab_3_panel = panel_slab_3;
-                slab_3_sheet = sheet_slab_3;
-                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(sheet_slab_3, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
+                (slab_3_panel, slab_3_sheet, var slab_3_normal) = SharedMethods.ProcessSlab(slab_3Tree, slab_3_material_thickness, pct => progress?.Report(77 + pct / 100));
+                var slab_Bottom_trim = SharedMethods.Finalwall_bottom(slab_3_sheet, wall_1_surface_Top, wall_1_surface_Bottom, wall_2_surface_Top, wall_2_surface_Bottom, wall_3_surface_Top, wall_3_surface_Bottom, wall_4_surface_Top, wall_4_surface_Bottom, wall_5_surface_Top, wall_5_surface_Bottom, window_surface_Top, window_surface_Bottom);
                 double slab_3_global_shift_y = wall_global_shift_y + (hasSlab1 ? slab_1_material_width : 0) + (hasSlab2 ? slab_2_material_width : 0) + 800;
                 (panel_nest_slab_3, curve_slab_3, text_slab_3, _, _) = SharedMethods.NestBreps(slab_3_normal, null, slab_3_material_length, slab_3_material_width, _globalBoundingbox);
                 panel_nest_slab_3 = SharedMethods.MoveObject(panel_nest_slab_3, "y", slab_3_global_shift_y);
                 curve_slab_3 = SharedMethods.MoveObject(curve_slab_3, "y", slab_3_global_shift_y);
                 text_slab_3 = SharedMethods.MoveObject(text_slab_3, "y", slab_3_global_shift_y);
                 label_slab_3 = SharedMethods.CreateSheetLabels(curve_slab_3, name_slab_3, 50);
-                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(sheet_slab_3, panel_nest_slab_3, text_slab_3, slab_Bottom_trim));
+                lines_slab.MergeTree(SharedMethods.Finalwall_bottom_final(slab_3_sheet, panel_nest_slab_3, text_slab_3, slab_Bottom_trim));
                 panel_nest_slab_3 = SharedMethods.OffsetFlatBreps(panel_nest_slab_3, laser_tolerance);
             }
 
@@ -379,12 +357,12 @@ namespace melmevan
             if (hasRoof)
             {
                 DataTree<Brep> srfTree = new DataTree<Brep>();
-                srfTree.MergeTree(SharedMethods.AngleCalculation(new_roofTree).Item1);
-                srfTree.MergeTree(SharedMethods.AngleCalculation(new_roofTree).Item3);
+                srfTree.MergeTree(SharedMethods.AngleCalculation(new_roofTree).upper);
+                srfTree.MergeTree(SharedMethods.AngleCalculation(new_roofTree).lower);
                 double offset = (hasSlab1 ? slab_1_material_thickness : hasSlab2 ? slab_2_material_thickness : hasSlab3 ? slab_3_material_thickness : 0);
                 var topSrf = SharedMethods.TopSurface(srfTree, offset);
                 var transformResult = SharedMethods.OffsetLineBySrfAngle(topSrf, roof_material_thickness);
-                var lowerResult = SharedMethods.LowerBranch(transformResult.Item4);
+                var lowerResult = SharedMethods.LowerBranch(transformResult.notBentBrep);
                 zTransformTree = SharedMethods.Vector_Z_transform(lowerResult);
                 roof_panel = SharedMethods.ExtrudeSrf(zTransformTree, roof_material_thickness);
                 DataTree<Brep> flatBrep = SharedMethods.FlattenBreps(zTransformTree);
@@ -503,9 +481,7 @@ namespace melmevan
             lines_CrvTree.MergeTree(wall_4_lines);
             lines_CrvTree.MergeTree(wall_5_lines);
             lines_CrvTree.MergeTree(window_lines);
-            var result_lines_CrvTree = SharedMethods.Sort_InOrOut(wall_1_sheet_ALL);
-            var redCurves = result_lines_CrvTree.Item1;
-            var purpleCurves = result_lines_CrvTree.Item2;
+            var (outerLoops, innerLoops) = SharedMethods.Sort_InOrOut(wall_1_sheet_ALL);
             var panel_all = new DataTree<Brep>();
             panel_all.MergeTree(slab_1_panel);
             panel_all.MergeTree(slab_2_panel);
@@ -536,14 +512,14 @@ namespace melmevan
                 _previewConduit.BrepsToDraw.Add(b);
             foreach (var b in roof_panel.AllData())
                 _previewConduit.BrepsToDraw.Add(b);
-            System.Drawing.Color red = System.Drawing.Color.FromArgb(255, 0, 255);
-            System.Drawing.Color purple = System.Drawing.Color.FromArgb(255, 0, 0);
+            System.Drawing.Color magenta = System.Drawing.Color.FromArgb(255, 0, 255);
+            System.Drawing.Color red = System.Drawing.Color.FromArgb(255, 0, 0);
             System.Drawing.Color blue = System.Drawing.Color.FromArgb(0, 0, 255);
             System.Drawing.Color black = System.Drawing.Color.FromArgb(0, 0, 0);
-            foreach (var crv in redCurves.AllData())
+            foreach (var crv in outerLoops.AllData())
+                _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = crv, Color = magenta });
+            foreach (var crv in innerLoops.AllData())
                 _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = crv, Color = red });
-            foreach (var crv in purpleCurves.AllData())
-                _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = crv, Color = purple });
             foreach (var crv in lines_slab.AllData())
                 _previewConduit.ColoredCurves.Add(new ColoredCurve { Curve = crv, Color = blue });
             foreach (var crv in lines_CrvTree.AllData())
@@ -641,8 +617,8 @@ namespace melmevan
             SharedMethods.BakeObject(slab_3_panel, name_slab_3, layerName1);
             SharedMethods.BakeObject(roof_panel, name_roof, layerName1);
             const string layerName2 = "LaserCuttingDrawings";
-            SharedMethods.PaintCrv(redCurves, layerName2, "OutterCrv", (255, 0, 255));
-            SharedMethods.PaintCrv(purpleCurves, layerName2, "InnerCrv", (255, 0, 0));
+            SharedMethods.PaintCrv(outerLoops, layerName2, "OutterCrv", (255, 0, 255));
+            SharedMethods.PaintCrv(innerLoops, layerName2, "InnerCrv", (255, 0, 0));
             SharedMethods.PaintCrv(lines_slab, layerName2, "EngraveCrv", (0, 0, 255));
             SharedMethods.PaintCrv(lines_CrvTree, layerName2, "EngraveCrv", (0, 0, 255));
             SharedMethods.PaintCrv(wall_lines, layerName2, "Rectangle", (0, 0, 0));
