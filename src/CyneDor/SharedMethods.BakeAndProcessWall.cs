@@ -644,7 +644,7 @@ namespace CyneDor
             guideCrv_obtuse.MergeTree(temp_obtuse_result_2.raw_cut);
 
             DataTree<Curve> cutLines_acute = CutLines_acute(acutePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_acute).acute_cut;
-            DataTree<Curve> cutLines_obtuse = CutLines_obtuse(obtusePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_obtuse).acute_cut2;
+            DataTree<Curve> cutLines_obtuse = CutLines_obtuse(obtusePolyline, curve_CLean, line_to_brep_CL, not45Points, guideCrv_obtuse).obtuse_cut;
 
             DataTree<Curve> pointCutCurve_right = CleanRightCut(rightPoints, cutLineAngle, cutLines_acute, cutLines_obtuse);
 

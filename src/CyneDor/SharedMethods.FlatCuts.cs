@@ -14,7 +14,7 @@ namespace CyneDor
 {
     internal static partial class SharedMethods
     {
-        internal static (DataTree<Point3d> Start1, DataTree<Curve> acute_cut)
+        internal static (DataTree<Point3d> startOnOutline, DataTree<Curve> acute_cut)
             CutLines_acute(DataTree<(Point3d, int, int, Polyline)> StartPt_info,
                             DataTree<Curve> outline,
                             DataTree<Brep> srf,
@@ -22,10 +22,10 @@ namespace CyneDor
                             DataTree<(int, Curve)> baseCut)
         {
             var startPtOnOutlinePoly = ClosestPtOnPoly(StartPt_info, outline);
-            var Start1 = new DataTree<Point3d>();
+            var startOnOutline = new DataTree<Point3d>();
             foreach (var (path, ptInfo, closestPt) in startPtOnOutlinePoly)
             {
-                Start1.Add(closestPt, path);
+                startOnOutline.Add(closestPt, path);
             }
 
             var cutlines_new = Cutlines_new(StartPt_info, startPtOnOutlinePoly, srf);
@@ -77,7 +77,7 @@ namespace CyneDor
                 }
             }
 
-            return (Start1, acute_cut);
+            return (startOnOutline, acute_cut);
         }
 
         internal static (DataTree<(int, Curve)> raw_cut, DataTree<Point3d> obtuse_StartPt, DataTree<Point3d> acute_StartPt)
@@ -100,7 +100,7 @@ namespace CyneDor
             return (raw_cut, obtuse, acute);
         }
 
-        internal static (DataTree<Point3d> Start6, DataTree<Curve> acute_cut2)
+        internal static (DataTree<Point3d> startOnOutline, DataTree<Curve> obtuse_cut)
             CutLines_obtuse(DataTree<(Point3d, int, int, Polyline)> StartPt_info,
                              DataTree<Curve> outline,
                              DataTree<Brep> srf,
@@ -108,10 +108,10 @@ namespace CyneDor
                              DataTree<(int, Curve)> baseCut)
         {
             var startPtOnOutlinePoly = ClosestPtOnPoly(StartPt_info, outline);
-            var Start6 = new DataTree<Point3d>();
+            var startOnOutline = new DataTree<Point3d>();
             foreach (var (path, ptInfo, closestPt) in startPtOnOutlinePoly)
             {
-                Start6.Add(closestPt, path);
+                startOnOutline.Add(closestPt, path);
             }
 
             var cutlines_new = Cutlines_new(StartPt_info, startPtOnOutlinePoly, srf);
@@ -125,7 +125,7 @@ namespace CyneDor
                 }
             }
 
-            var acute_cut2 = new DataTree<Curve>();
+            var obtuse_cut = new DataTree<Curve>();
             for (int i = 0; i < baseCut.BranchCount; i++)
             {
                 var path = baseCut.Paths[i];
@@ -141,7 +141,7 @@ namespace CyneDor
                     var candidates = cutBranch.FirstOrDefault(p => p.Item1 == baseIdx).Item2;
                     if (candidates == null)
                     {
-                        acute_cut2.Add(baseCrv, path);
+                        obtuse_cut.Add(baseCrv, path);
                         continue;
                     }
 
@@ -181,17 +181,17 @@ namespace CyneDor
 
                     foreach (var c in parallelCandidates)
                     {
-                        acute_cut2.Add(c, path);
+                        obtuse_cut.Add(c, path);
                     }
 
                     if (isParallel)
                     {
-                        acute_cut2.Add(baseCrv, path);
+                        obtuse_cut.Add(baseCrv, path);
                     }
                 }
             }
 
-            return (Start6, acute_cut2);
+            return (startOnOutline, obtuse_cut);
         }
 
         internal static DataTree<Curve> CleanRightCut(DataTree<Point3d> right,
