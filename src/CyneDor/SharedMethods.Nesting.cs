@@ -80,9 +80,9 @@ namespace CyneDor
             foreach (GH_Path path in bentBrep.Paths)
             {
                 List<Brep> breps = bentBrep.Branch(path);
-                int photoIndex = path.Indices[path.Indices.Length - 1];
+                int brepIndex = path.Indices[path.Indices.Length - 1];
                 GH_Path originalPath = new GH_Path(path.Indices.Take(path.Indices.Length - 1).ToArray());
-                BrepFace face1 = input.Branch(originalPath)[photoIndex].Faces[0];
+                BrepFace face1 = input.Branch(originalPath)[brepIndex].Faces[0];
 
                 face1.ClosestPoint(face1.GetBoundingBox(false).Center, out double u1, out double v1);
                 Vector3d n1 = face1.NormalAt(u1, v1);
@@ -112,9 +112,9 @@ namespace CyneDor
                 List<Curve> crvs = connectingCrv.Branch(path);
                 List<GH_Number> dists = distanceFromMatingSurface.Branch(path);
 
-                int photoIndex = path.Indices[path.Indices.Length - 1];
+                int brepIndex = path.Indices[path.Indices.Length - 1];
                 GH_Path originalPath = new GH_Path(path.Indices.Take(path.Indices.Length - 1).ToArray());
-                Brep b1 = input.Branch(originalPath)[photoIndex];
+                Brep b1 = input.Branch(originalPath)[brepIndex];
                 BrepFace face = b1.Faces[0];
 
                 bentBrep2.Add(b1, path);
