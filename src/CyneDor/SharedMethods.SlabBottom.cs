@@ -282,7 +282,7 @@ namespace CyneDor
                 extrudeSrf_finalTree.MergeTree(extrudeSrf_crv_window);
 
             // UpSrf に属するブレップから、最も Z が小さい面の下部を収集
-            var UpSrf = AngleCalculation(extrudeSrf_finalTree).Item1;
+            var UpSrf = AngleCalculation(extrudeSrf_finalTree).upper;
             List<Curve> lowSurfaces = new List<Curve>();
 
             foreach (var path in UpSrf.Paths)

@@ -17,7 +17,7 @@ namespace CyneDor
         internal static DataTree<Curve> Surround_line(DataTree<Curve> surround, DataTree<Curve> line_temp)
         {
             DataTree<Curve> outTree = new DataTree<Curve>();
-            DataTree<Point3d> points_touch = TouchedAndUntouchedPt(line_temp, surround).Item1;
+            DataTree<Point3d> points_touch = TouchedAndUntouchedPt(line_temp, surround).touchedPts;
             DataTree<Vector3d> lineVetors = GetPointVector(line_temp, points_touch);
             DataTree<Curve> ExtractLineFirst = DelDupCrv(ExpandCrv(points_touch, lineVetors, surround));
             DataTree<Curve> extract_line_second = new DataTree<Curve>();
@@ -68,7 +68,7 @@ namespace CyneDor
             }
 
             // delete unessecery lines (lines over surround)
-            DataTree<Point3d> ptsTouch = PtTouchToCrv(points_touch, extract_line_second).Item2;
+            DataTree<Point3d> ptsTouch = PtTouchToCrv(points_touch, extract_line_second).untouched;
             DataTree<Vector3d> lineVetorsTouch = GetPointVector(line_temp, ptsTouch);
             DataTree<Curve> extract_line_third = ExpandCrv(ptsTouch, lineVetorsTouch, extract_line_second);
             DataTree<Curve> final_line = CuttingLine(extract_line_second , extract_line_third);
@@ -126,7 +126,7 @@ namespace CyneDor
                 }
             }
 
-            DataTree<Point3d> endPts = PtTouchToCrv(unTouchPts, Outline).Item2;
+            DataTree<Point3d> endPts = PtTouchToCrv(unTouchPts, Outline).untouched;
             DataTree<Vector3d> lineVector = GetPointVector(allInput, endPts);
             DataTree<Curve> Extract_line = ExpandCrv(endPts, lineVector, allInput);
             DataTree<Curve> Extract_connectLine = new DataTree<Curve>();
