@@ -405,13 +405,10 @@ namespace CyneDor
             // Brep geometry to line
             DataTree<Curve> outPut_Shortest = BrepToLine(line_to_brep);
 
-            #region Report progress 1
-            // Report progress 1
-            if (reportProgress != null) // report progress 1
+            if (reportProgress != null)
             {
                 reportProgress(10);
             }
-            #endregion
 
             // Spilit Curve to shorter lines
             DataTree<Curve> outPut_divideCrv = SpliteCurve(outPut_Shortest, line_to_brep);
@@ -425,13 +422,10 @@ namespace CyneDor
 
             DataTree<Curve> outPut_sorted = BrepToLine(outPut_right_divideSrv_Brep);
 
-            #region Report progress 2
-            // Report progress 2
-            if (reportProgress != null) // report progress 2
+            if (reportProgress != null)
             {
                 reportProgress(22);
             }
-            #endregion
 
             var outPut_LookLike_result = LineLookLikeCrv(outPut_right_divideSrv);
             DataTree<Curve> outPut_LookLikeLine = outPut_LookLike_result.outPut_LookLike;
@@ -543,13 +537,10 @@ namespace CyneDor
             while (try_iteration_time++ <= 5);
 
 
-            #region Report progress 3
-            // Report progress 3
-            if (reportProgress != null) // report progress 3
+            if (reportProgress != null)
             {
                 reportProgress(42);
             }
-            #endregion
 
             DataTree<Curve> CleanLine = CleanCrv(
                 FinalLine(dupRemovedLine, surround_output_2, final_bridgeCrv)
@@ -582,13 +573,10 @@ namespace CyneDor
             var (coneBrep, coneBrep_Index) = ConerBrep(baseVerticPt, wallFace, material_thickness);
             DataTree<Brep> connector_core = UnionOneByOne(wall_core, coneBrep, coneBrep_Index);
 
-            #region Report progress 4
-            // Report progress 4
-            if (reportProgress != null) // report progress 4
+            if (reportProgress != null)
             {
                 reportProgress(60);
             }
-            #endregion
 
             //flatten------------------
 
@@ -654,14 +642,10 @@ namespace CyneDor
             all_target_line.MergeTree(cutLines_obtuse);
             DataTree<Curve> target_line = DelDupCrv(all_target_line);
 
-            #region Report progress 5
-            // Report progress 5
-            if (reportProgress != null) // report progress 5
+            if (reportProgress != null)
             {
-
                 reportProgress(78);
             }
-            #endregion
 
             DataTree<Curve> IsElseBrep_curve = IsElseBrep(CutSurface(line_to_brep_CL, target_line));
 
@@ -688,14 +672,10 @@ namespace CyneDor
 
             var wallCapFlat = cut_flattenWall_result.outputBrep;
 
-            #region Report progress 6
-            // Report progress 6
-            if (reportProgress != null) // report progress 6
+            if (reportProgress != null)
             {
-
                 reportProgress(90);
             }
-            #endregion
 
 
 
@@ -733,15 +713,10 @@ namespace CyneDor
             var type_wallBase = ExtrudeWideSrf_wall(wall_handMade_slot, material_thickness);
             var junctionFlat = FlattenBreps(wall_handMade_slot);
 
-            #region Report progress 7
-            // Report progress 7
-            if (reportProgress != null) // report progress 7
+            if (reportProgress != null)
             {
-
-
                 reportProgress(100);
             }
-            #endregion
 
             return (type_wallBase, type_divider_line, junctionFlat, wallDivider_Flat, wall_handMade_slot, wallDivider_flattenCrv);
         }    
