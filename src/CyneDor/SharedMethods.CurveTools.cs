@@ -15,7 +15,7 @@ namespace CyneDor
 {
     internal static partial class SharedMethods
     {
-        // 0-0.1 Upgraded: More robust version to clean up polyline to straight line outline
+        // Cleans up a polyline to a straight-line outline
         internal static bool CleanOutlineCurve(Curve input, out Curve outline)
         {
             /*
