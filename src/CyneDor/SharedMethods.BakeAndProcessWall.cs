@@ -197,7 +197,7 @@ namespace CyneDor
                 }
             }
 
-            // Step 3: Add Breps to a sublayer in the chosen base layer
+            // Add Breps to a sublayer in the chosen base layer
             foreach (GH_Path path in input.Paths)
             {
                 List<Brep> group = input.Branch(path);

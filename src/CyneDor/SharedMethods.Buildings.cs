@@ -13,7 +13,7 @@ namespace CyneDor
     {
         internal static DataTree<Curve> Finalwall_bottom_terrain(DataTree<Brep> slab_z, DataTree<Brep> slab_inRectangle, DataTree<string> slab_label_index, DataTree<Curve> finalwall_bottom)
         {
-            // === Step 3: 提取 slab_z 第一条边的起点和方向 ===
+            // === 提取 slab_z 第一条边的起点和方向 ===
             DataTree<Point3d> slab_z_starts = new DataTree<Point3d>();
             DataTree<Vector3d> slab_z_vectors = new DataTree<Vector3d>();
 
@@ -31,7 +31,7 @@ namespace CyneDor
                 slab_z_vectors.Add(vec, path);
             }
 
-            // === Step 4: 根据 slab_label_index 重排 slab_inRectangle ===
+            // === 根据 slab_label_index 重排 slab_inRectangle ===
             DataTree<Brep> sortedSlabs = new DataTree<Brep>();
             foreach (var path in slab_inRectangle.Paths)
             {
@@ -45,7 +45,7 @@ namespace CyneDor
                 }
             }
 
-            // === Step 5 (合并 5+6): 提取 sortedSlabs 第一条边的起点和方向 ===
+            // === 提取 sortedSlabs 第一条边的起点和方向 ===
             DataTree<Point3d> slab_starts = new DataTree<Point3d>();
             DataTree<Vector3d> slab_vectors = new DataTree<Vector3d>();
 
@@ -63,7 +63,7 @@ namespace CyneDor
                 slab_vectors.Add(vec, path);
             }
 
-            // === Step 7–10: 对 finalwall_bottom 的每条曲线做变换 ===
+            // === 对 finalwall_bottom 的每条曲线做变换 ===
             DataTree<Curve> result = new DataTree<Curve>();
             foreach (var path in finalwall_bottom.Paths)
             {

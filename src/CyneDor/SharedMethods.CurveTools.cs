@@ -156,7 +156,7 @@ namespace CyneDor
         }
 
 
-        // 10 Generate a list of the indices of the cutlines that overlap with the base line.
+        // Generate a list of the indices of the cutlines that overlap with the base line.
         internal static List<int> OverlappedIndex(Curve input, List<Curve> cutlines)
         {
             List<int> results = new List<int>();
@@ -202,7 +202,6 @@ namespace CyneDor
 
         
 
-        // 1.11
         // Helper function to check if a polyline is "square-like"
         internal static bool IsSquareLike(Polyline pl,out Curve centerLine)
         {
@@ -284,7 +283,6 @@ namespace CyneDor
             return upperBranched;
         }
 
-        //1.21
         internal static DataTree<T> LowerBranch<T>(DataTree<T> input)
         {
             DataTree<T> lowerBranched = new DataTree<T>();
@@ -314,7 +312,6 @@ namespace CyneDor
             return lowerBranched;
         }
 
-        //1.31
         // To devide two branches of points
         // baseCrv: Base lines 
         // touchedCrv: Touched target lines
@@ -337,10 +334,10 @@ namespace CyneDor
                     bool hitS = false;
                     bool hitE = false;
 
-                    // Step 5: Check if the start or end point intersects with any curve in branchB
+                    // Check if the start or end point intersects with any curve in branchB
                     foreach (Curve bCurve in branchTouched)
                     {
-                        // Step 6: Intersect the current curve from branchA with all curves from branchB to find intersection points
+                        // Intersect the current curve from branchA with all curves from branchB to find intersection points
                         CurveIntersections intersection = Intersection.CurveCurve(aCurve, bCurve, Tol(), Tol());
                         if (intersection == null)
                         {
@@ -366,7 +363,7 @@ namespace CyneDor
 
                     }
 
-                    // Step 8: Classify points into touched (ptTouched) and untouched (ptUnTouched) lists
+                    // Classify points into touched (ptTouched) and untouched (ptUnTouched) lists
                     if (hitS)
                     {
                         pts_touch.Add(ptStart, path);
@@ -387,7 +384,7 @@ namespace CyneDor
                 }
             }
 
-            // Step 9: Return the points of curves in A that touched and did not touch those in B
+            // Return the points of curves in A that touched and did not touch those in B
             return (pts_touch, pts_noTouch);
         }
 
@@ -673,7 +670,6 @@ Process:
             return result;
         }
 
-        //1.41
         // Function: Takes a surface and an array of curves and split the surface with the curves.
         // Paras:
         // input - surface input
