@@ -20,7 +20,7 @@ namespace melmevan
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var form = new WallAndSlabWindow();
-            var helper = new WindowInteropHelper(form) { Owner = Rhino.RhinoApp.MainWindowHandle() };
+            new WindowInteropHelper(form) { Owner = Rhino.RhinoApp.MainWindowHandle() };
             form.Show();
             return Result.Success;
         }
@@ -36,7 +36,7 @@ namespace melmevan
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var form = new TerrainWindow();
-            var helper = new WindowInteropHelper(form) { Owner = Rhino.RhinoApp.MainWindowHandle() };
+            new WindowInteropHelper(form) { Owner = Rhino.RhinoApp.MainWindowHandle() };
             form.Show();
             return Result.Success;
         }

@@ -633,9 +633,6 @@ namespace melmevan
 
         void ParseSize(RowItem item, out double l, out double w, out double t)
         {
-            l = 0;
-            w = 0;
-            t = 0;
             double.TryParse(item.L, out l);
             double.TryParse(item.W, out w);
             double.TryParse(item.T, out t);

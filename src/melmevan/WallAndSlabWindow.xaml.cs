@@ -416,7 +416,7 @@ namespace melmevan
             }
         }
 
-        internal static string dv(string fullPath, string fallback)
+        internal static string ShortLayerName(string fullPath, string fallback)
         {
             if (string.IsNullOrEmpty(fullPath)) return fallback;
             var parts = fullPath.Split(new[] { "::" }, StringSplitOptions.None);
@@ -545,16 +545,16 @@ namespace melmevan
             DataTree<Brep> slab_3_Tree = SlabList.Count > 2 ? GetBrepsFromLayer(SlabList[2].SelectedLayer) : new DataTree<Brep>();
             DataTree<Brep> roofTree = RoofList.Count > 0 ? GetBrepsFromLayer(RoofList[0].SelectedLayer) : new DataTree<Brep>();
 
-            string w1n = WallList.Count > 0 ? dv(WallList[0].SelectedLayer, "Wall_1") : "Wall_1";
-            string w2n = WallList.Count > 1 ? dv(WallList[1].SelectedLayer, "Wall_2") : "Wall_2";
-            string w3n = WallList.Count > 2 ? dv(WallList[2].SelectedLayer, "Wall_3") : "Wall_3";
-            string w4n = WallList.Count > 3 ? dv(WallList[3].SelectedLayer, "Wall_4") : "Wall_4";
-            string w5n = WallList.Count > 4 ? dv(WallList[4].SelectedLayer, "Wall_5") : "Wall_5";
-            string winn = WindowList.Count > 0 ? dv(WindowList[0].SelectedLayer, "Window") : "Window";
-            string s1n = SlabList.Count > 0 ? dv(SlabList[0].SelectedLayer, "Slab_1") : "Slab_1";
-            string s2n = SlabList.Count > 1 ? dv(SlabList[1].SelectedLayer, "Slab_2") : "Slab_2";
-            string s3n = SlabList.Count > 2 ? dv(SlabList[2].SelectedLayer, "Slab_3") : "Slab_3";
-            string rn = RoofList.Count > 0 ? dv(RoofList[0].SelectedLayer, "Roof") : "Roof";
+            string w1n = WallList.Count > 0 ? ShortLayerName(WallList[0].SelectedLayer, "Wall_1") : "Wall_1";
+            string w2n = WallList.Count > 1 ? ShortLayerName(WallList[1].SelectedLayer, "Wall_2") : "Wall_2";
+            string w3n = WallList.Count > 2 ? ShortLayerName(WallList[2].SelectedLayer, "Wall_3") : "Wall_3";
+            string w4n = WallList.Count > 3 ? ShortLayerName(WallList[3].SelectedLayer, "Wall_4") : "Wall_4";
+            string w5n = WallList.Count > 4 ? ShortLayerName(WallList[4].SelectedLayer, "Wall_5") : "Wall_5";
+            string winn = WindowList.Count > 0 ? ShortLayerName(WindowList[0].SelectedLayer, "Window") : "Window";
+            string s1n = SlabList.Count > 0 ? ShortLayerName(SlabList[0].SelectedLayer, "Slab_1") : "Slab_1";
+            string s2n = SlabList.Count > 1 ? ShortLayerName(SlabList[1].SelectedLayer, "Slab_2") : "Slab_2";
+            string s3n = SlabList.Count > 2 ? ShortLayerName(SlabList[2].SelectedLayer, "Slab_3") : "Slab_3";
+            string rn = RoofList.Count > 0 ? ShortLayerName(RoofList[0].SelectedLayer, "Roof") : "Roof";
 
             double w1l = 0, w1w = 0, w1t = 0, w2l = 0, w2w = 0, w2t = 0, w3l = 0, w3w = 0, w3t = 0, w4l = 0, w4w = 0, w4t = 0, w5l = 0, w5w = 0, w5t = 0;
             double winl = 0, winw = 0, wint = 0;
@@ -677,9 +677,6 @@ namespace melmevan
 
         private void ParseSize(RowItem item, out double l, out double w, out double t)
         {
-            l = 0;
-            w = 0;
-            t = 0;
             double.TryParse(item.L, out l);
             double.TryParse(item.W, out w);
             double.TryParse(item.T, out t);
