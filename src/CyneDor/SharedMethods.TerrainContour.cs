@@ -91,9 +91,9 @@ namespace CyneDor
             Curve crv_top = null;
             foreach (GH_Path path in blist.Paths)
             {
-                List<Curve> item2 = blist.Branch(path);
-                item2.Sort((Curve a, Curve b) => b.GetLength().CompareTo(a.GetLength()));
-                crv_top = item2[0];
+                List<Curve> branchCurves = blist.Branch(path);
+                branchCurves.Sort((a, b) => b.GetLength().CompareTo(a.GetLength()));
+                crv_top = branchCurves[0];
             }
 
             if (crv_top != null)

@@ -625,51 +625,51 @@ namespace CyneDor
                 }
             }
 
-            DataTree<Brep> dataTree2 = LowerBranch(wall_surface);
-            DataTree<Brep> dataTree3 = new DataTree<Brep>();
-            foreach (GH_Path path in dataTree2.Paths)
+            DataTree<Brep> lowered = LowerBranch(wall_surface);
+            DataTree<Brep> joinedSurfaces = new DataTree<Brep>();
+            foreach (GH_Path path in lowered.Paths)
             {
-                List<Brep> list2 = dataTree2.Branch(path);
+                List<Brep> branchBreps = lowered.Branch(path);
 
-                foreach (Brep b in list2.Where((Brep b) => b.Faces.Count > 1).ToList())
+                foreach (Brep b in branchBreps.Where(b => b.Faces.Count > 1).ToList())
                 {
-                    dataTree3.Add(b, path);
+                    joinedSurfaces.Add(b, path);
                 }
 
-                List<Brep> list3 = list2.Where((Brep b) => b.Faces.Count == 1).ToList();
-                List<int> list4 = new List<int>();
+                List<Brep> singleFaces = branchBreps.Where(b => b.Faces.Count == 1).ToList();
+                List<int> usedIndices = new List<int>();
 
-                for (int i = 0; i < list3.Count; i++)
+                for (int i = 0; i < singleFaces.Count; i++)
                 {
 
-                    if (!list4.Contains(i))
+                    if (!usedIndices.Contains(i))
                     {
-                        BrepFace face1 = list3[i].Faces[0];
+                        BrepFace face1 = singleFaces[i].Faces[0];
                         face1.ClosestPoint(face1.GetBoundingBox(accurate: false).Center, out var u, out var v);
 
-                        Vector3d vector = face1.NormalAt(u, v);
-                        vector.Unitize();
-                        List<Brep> list5 = new List<Brep> { list3[i] };
+                        Vector3d normal1 = face1.NormalAt(u, v);
+                        normal1.Unitize();
+                        List<Brep> parallelGroup = new List<Brep> { singleFaces[i] };
 
-                        list4.Add(i);
+                        usedIndices.Add(i);
 
-                        for (int j = i + 1; j < list3.Count; j++)
+                        for (int j = i + 1; j < singleFaces.Count; j++)
                         {
-                            if (!list4.Contains(j))
+                            if (!usedIndices.Contains(j))
                             {
-                                BrepFace face2 = list3[j].Faces[0];
+                                BrepFace face2 = singleFaces[j].Faces[0];
 
                                 face2.ClosestPoint(face2.GetBoundingBox(accurate: false).Center, out var u2, out var v2);
 
-                                Vector3d vector2 = face2.NormalAt(u2, v2);
-                                vector2.Unitize();
+                                Vector3d normal2 = face2.NormalAt(u2, v2);
+                                normal2.Unitize();
 
-                                if ((Math.Abs(Math.Abs(vector.X) - Math.Abs(vector2.X)) < Tol()) && (Math.Abs(Math.Abs(vector.Y) - Math.Abs(vector2.Y)) < Tol()) && (Math.Abs(Math.Abs(vector.Z) - Math.Abs(vector2.Z)) < Tol()))
+                                if ((Math.Abs(Math.Abs(normal1.X) - Math.Abs(normal2.X)) < Tol()) && (Math.Abs(Math.Abs(normal1.Y) - Math.Abs(normal2.Y)) < Tol()) && (Math.Abs(Math.Abs(normal1.Z) - Math.Abs(normal2.Z)) < Tol()))
                                 {
 
-                                    list5.Add(list3[j]);
+                                    parallelGroup.Add(singleFaces[j]);
 
-                                    list4.Add(j);
+                                    usedIndices.Add(j);
                                 }
 
 
@@ -677,27 +677,27 @@ namespace CyneDor
 
                         }
 
-                        Brep[] array2 = Brep.JoinBreps(list5, Tol());
+                        Brep[] joined = Brep.JoinBreps(parallelGroup, Tol());
 
-                        if (array2 != null && array2.Length > 0)
+                        if (joined != null && joined.Length > 0)
                         {
-                            foreach (Brep b in array2)
+                            foreach (Brep b in joined)
                             {
                                 b.MergeCoplanarFaces(Tol()); // value usually 1e-6 
-                                dataTree3.Add(b, path);
+                                joinedSurfaces.Add(b, path);
                             }
                         }
                         else
                         {
-                            foreach (Brep b in list5)
+                            foreach (Brep b in parallelGroup)
                             {
-                                dataTree3.Add(b, path);
+                                joinedSurfaces.Add(b, path);
                             }
                         }
                     }
                 }
             }
-            return dataTree3;
+            return joinedSurfaces;
         }
 
         internal static DataTree<Brep> ThickWall(DataTree<Brep> input, double wall_material_thickness)
