@@ -71,8 +71,8 @@ namespace CyneDor
                 v1.Unitize();
                 v2.Unitize();
 
-                // Calculate the cross product and check if it's significant, indicating a corner point
-                if (Vector3d.CrossProduct(v1, v2).Length > Tol())
+                // Calculate the cross product and check if it's significant, indicating a corner point; an open curve keeps its ends
+                if ((!isClosed && (i == 0 || i == n - 1)) || Vector3d.CrossProduct(v1, v2).Length > Tol())
                 {
                     cleanedPoints.Add(currPt);
                 }
@@ -564,8 +564,14 @@ Process:
                 List<Point3d> branchPoints = points.Branch(path);
                 List<Curve> branchCurves = curves.Branch(path);
 
-                if (branchPoints == null || branchCurves == null || branchCurves.Count == 0)
+                if (branchPoints == null)
                 {
+                    continue;
+                }
+
+                if (branchCurves == null || branchCurves.Count == 0)
+                {
+                    unTouchedPoints.AddRange(branchPoints, path);
                     continue;
                 }
 

@@ -216,7 +216,7 @@ NestBreps(DataTree<Brep> widSrf_final,
             var allItems = new List<SheetItem>();
 
             var branchIndexTracker = new Dictionary<string, int>();
-            foreach (GH_Path path in widSrf_final.Paths)
+            foreach (GH_Path path in widSrf_final?.Paths ?? Enumerable.Empty<GH_Path>())
             {
                 int idx = 0;
                 foreach (Brep b in widSrf_final.Branch(path))

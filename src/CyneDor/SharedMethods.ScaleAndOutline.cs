@@ -486,6 +486,7 @@ namespace CyneDor
                     }
                 }
 
+                var pairsMade = new HashSet<(int, int)>();
                 for (int j = 0; j < allVertices.Count; j++)
                 {
                     double bestDistance = double.MaxValue;
@@ -514,7 +515,7 @@ namespace CyneDor
 
                         double dist = allVertices[j].DistanceTo(allVertices[k]);
 
-                        if (Math.Abs(dist - bestDistance) <= Tol())
+                        if (Math.Abs(dist - bestDistance) <= Tol() && pairsMade.Add((Math.Min(j, k), Math.Max(j, k))))
                         {
                             Curve lineCrv = new Line(allVertices[j], allVertices[k]).ToNurbsCurve();
 

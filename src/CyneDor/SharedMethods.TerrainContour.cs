@@ -398,13 +398,13 @@ namespace CyneDor
 
             for (double x = refBounds.Min.X + dStep; x < refBounds.Max.X; x += dStep)
             {
-                PlaneSurface cut = new PlaneSurface(new Plane(new Point3d(x, 0, 0), Vector3d.XAxis), new Interval(-diag, diag), new Interval(-diag, diag));
+                PlaneSurface cut = new PlaneSurface(new Plane(new Point3d(x, refBounds.Center.Y, refBounds.Center.Z), Vector3d.XAxis), new Interval(-diag, diag), new Interval(-diag, diag));
                 dividers.Add(cut.ToBrep());
             }
 
             for (double y = refBounds.Min.Y + wStep; y < refBounds.Max.Y; y += wStep)
             {
-                PlaneSurface cut = new PlaneSurface(new Plane(new Point3d(0, y, 0), Vector3d.YAxis), new Interval(-diag, diag), new Interval(-diag, diag));
+                PlaneSurface cut = new PlaneSurface(new Plane(new Point3d(refBounds.Center.X, y, refBounds.Center.Z), Vector3d.YAxis), new Interval(-diag, diag), new Interval(-diag, diag));
                 dividers.Add(cut.ToBrep());
             }
 
@@ -415,6 +415,7 @@ namespace CyneDor
             foreach (GH_Path path in input.Paths)
             {
                 List<Brep> segs = input.Branch(path);
+                int next = 0;
                 for (int i = 0; i < segs.Count; i++)
                 {
                     Brep b = segs[i];
@@ -430,14 +431,14 @@ namespace CyneDor
                             Brep[] pieces = b.Split(dividers, Tol());
                             if (pieces == null || pieces.Length == 0)
                             {
-                                GH_Path target = new GH_Path(path.Indices.Append(i).ToArray());
+                                GH_Path target = new GH_Path(path.Indices.Append(next++).ToArray());
                                 dsplitted.Add(b, target);
                             }
                             else
                             {
                                 for (int k = 0; k < pieces.Length; k++)
                                 {
-                                    GH_Path target = new GH_Path(path.Indices.Append(k).ToArray());
+                                    GH_Path target = new GH_Path(path.Indices.Append(next++).ToArray());
                                     dsplitted.Add(pieces[k], target);
                                 }
                             }

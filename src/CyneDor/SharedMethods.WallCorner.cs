@@ -32,7 +32,7 @@ namespace CyneDor
 
                 if (breps.Count < 2)
                 {
-                    results.AddRange(breps, path);
+                    results.AddRange(breps.Select(b => b.DuplicateBrep()), path);
                     continue;
                 }
 
@@ -62,7 +62,7 @@ namespace CyneDor
                 }
                 else
                 {
-                    results.AddRange(breps, path);
+                    results.AddRange(breps.Select(b => b.DuplicateBrep()), path);
                 }
             }
 

@@ -318,7 +318,7 @@ namespace CyneDor
                         dirOut.Unitize();
 
                         // Giữ lại điểm nếu 2 đoạn đủ lệch góc
-                        if (Math.Abs(dirIn * dirOut) < colinearTolerance)
+                        if (dirIn * dirOut < colinearTolerance)
                         {
                             simplePts.Add(pLine[i]);
                         }

@@ -41,6 +41,63 @@ namespace melmevan.Tests
             Assert.Equal(120, sheetBox.Min.Y);
             foreach (var piece in nested.AllData())
                 Assert.True(sheetBox.Contains(piece.GetBoundingBox(true)));
+            Assert.Equal(3, SharedMethods.NestBreps(null, pieces, 400, 200, globalBox).nonOrientatedBrep.DataCount);
+        }
+
+        [Fact]
+        public void SplittingToTheSheetSizeCutsFarFromTheOriginAndKeepsEachPieceInItsOwnBranch()
+        {
+            Models.NewDoc();
+            var branch = new DataTree<Brep>();
+            branch.AddRange(new[]
+            {
+                Models.Face(new Point3d(0, 100000, 0), new Point3d(1000, 100000, 0), new Point3d(1000, 100100, 0), new Point3d(0, 100100, 0)),
+                Models.Face(new Point3d(2000, 100000, 0), new Point3d(3000, 100000, 0), new Point3d(3000, 100100, 0), new Point3d(2000, 100100, 0)),
+            }, new GH_Path(0));
+
+            var pieces = SharedMethods.SpliteUntilSizeIn(branch, 600, 400);
+
+            Assert.Equal(5, pieces.DataCount);
+            Assert.All(pieces.Branches, b => Assert.Single(b));
+        }
+
+        [Fact]
+        public void SimplifiedPolylinesKeepTheEndsOfAnOpenRunAndTheirTurningPoints()
+        {
+            Models.NewDoc();
+            var turning = new DataTree<Curve>();
+            turning.Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(5, 0, 0) }));
+
+            Assert.True(SharedMethods.CleanOutlineCurve(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(5, 0, 0), new Point3d(10, 0, 0) }), out Curve straight));
+            Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0) }, new[] { straight.PointAtStart, straight.PointAtEnd });
+            Assert.Equal(15, SharedMethods.CleanCrv(turning).AllData().Single().GetLength(), 6);
+        }
+
+        [Fact]
+        public void UnionLeavesTheCallersBrepsAsTheyWere()
+        {
+            Models.NewDoc();
+            var twoFaces = Brep.JoinBreps(new[] { Flat(10, 10), Models.Face(new Point3d(10, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 10, 0), new Point3d(10, 10, 0)) }, 0.001).Single();
+
+            SharedMethods.Union(Models.Tree(twoFaces));
+
+            Assert.Equal(2, twoFaces.Faces.Count);
+        }
+
+        [Fact]
+        public void PointsWithNoCurveInTheirBranchAreUntouched()
+        {
+            Models.NewDoc();
+            var points = new DataTree<Point3d>();
+            points.Add(new Point3d(0, 0, 0), new GH_Path(0));
+            points.Add(new Point3d(5, 5, 0), new GH_Path(1));
+            var curves = new DataTree<Curve>();
+            curves.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), new GH_Path(0));
+
+            var (touched, untouched) = SharedMethods.PtTouchToCrv(points, curves);
+
+            Assert.Equal(new Point3d(0, 0, 0), touched.AllData().Single());
+            Assert.Equal(new Point3d(5, 5, 0), untouched.Branch(new GH_Path(1)).Single());
         }
 
         [Fact]
