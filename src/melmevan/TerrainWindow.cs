@@ -383,7 +383,8 @@ namespace melmevan
                 return;
             }
 
-            if (string.IsNullOrEmpty(ScaleInput?.Text.Trim()))
+            string[] scaleParts = ScaleInput?.Text.Trim().Split('/');
+            if (string.IsNullOrEmpty(ScaleInput?.Text.Trim()) || scaleParts.Length > 2 || !Array.TrueForAll(scaleParts, p => double.TryParse(p, out _)))
             {
                 Disable();
                 return;
@@ -566,6 +567,7 @@ namespace melmevan
             bool engraveBuilding = EngraveBuilding.IsChecked ?? false;
             bool engraveTerrain = EngraveTerrain.IsChecked ?? false;
 
+            bool failed = false;
             try
             {
                 await Task.Run(() =>
@@ -594,6 +596,7 @@ namespace melmevan
             }
             catch (Exception ex)
             {
+                failed = true;
                 RhinoApp.WriteLine("Error: " + ex.Message);
                 RhinoApp.WriteLine("StackTrace: " + ex.StackTrace);
             }
@@ -610,6 +613,13 @@ namespace melmevan
                     ProgressText.Visibility = Visibility.Visible;
                     PaymentText.Visibility = Visibility.Visible;
                     LoadingOverlay.Visibility = Visibility.Visible;
+                    StartBtn.IsEnabled = true;
+                    StartBtn.Opacity = 1.0;
+                }
+                else if (failed)
+                {
+                    // error -> stay open, the error is on Rhino's command line
+                    LoadingOverlay.Visibility = Visibility.Collapsed;
                     StartBtn.IsEnabled = true;
                     StartBtn.Opacity = 1.0;
                 }

@@ -427,7 +427,8 @@ namespace melmevan
         {
             if (StartBtn == null) return;
 
-            if (string.IsNullOrEmpty(ScaleInput?.Text.Trim()))
+            string[] scaleParts = ScaleInput?.Text.Trim().Split('/');
+            if (string.IsNullOrEmpty(ScaleInput?.Text.Trim()) || scaleParts.Length > 2 || !Array.TrueForAll(scaleParts, p => double.TryParse(p, out _)))
             {
                 Disable();
                 return;
@@ -614,6 +615,7 @@ namespace melmevan
                 });
             });
 
+            bool failed = false;
             try
             {
                 await Task.Run(() => processor.Run(
@@ -642,6 +644,7 @@ namespace melmevan
             }
             catch (Exception ex)
             {
+                failed = true;
                 RhinoApp.WriteLine("Error: " + ex.Message);
                 RhinoApp.WriteLine("StackTrace: " + ex.StackTrace);
             }
@@ -655,6 +658,12 @@ namespace melmevan
                     ProgressText.Visibility = Visibility.Visible;
                     PaymentText.Visibility = Visibility.Visible;
                     LoadingOverlay.Visibility = Visibility.Visible;
+                    StartBtn.IsEnabled = true;
+                    StartBtn.Opacity = 1;
+                }
+                else if (failed)
+                {
+                    LoadingOverlay.Visibility = Visibility.Collapsed;
                     StartBtn.IsEnabled = true;
                     StartBtn.Opacity = 1;
                 }
